@@ -1,0 +1,65 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+
+namespace Traces.Text
+{
+    /// <summary>
+    /// Writes the header and the data rows as tab-separated lines ending in "\n"; the column order
+    /// follows the order in which the header dictionary enumerates.
+    /// </summary>
+    public class TsvBuilder
+    {
+        IDictionary<string, string> header;
+        IList<IDictionary<string, string>> data;
+        public void SetHeader(IDictionary<string, string> header)
+        {
+            this.header = header;
+        }
+
+        public void SetData(IList<IDictionary<string, string>> data)
+        {
+            this.data = data;
+        }
+
+        private string resultString
+        {
+            get{
+                // Returns null until both the header and the data have been set.
+                if (header == null || data == null) return null;
+
+                StringBuilder sb = new StringBuilder();
+                bool flag = false;
+                foreach(var item in header)
+                {
+                    if(flag) sb.Append("\t");
+                    sb.Append( item.Value);
+                    flag = true;
+                }
+                sb.Append("\n");
+
+                foreach(var content in data)
+                {
+                    bool flag2 = false;
+                    foreach(var item in header)
+                    {
+                        if (flag2) sb.Append("\t");
+                        // A key missing from a row writes no cell. The next cell then gets a tab
+                        // only if an earlier cell in the row was written, so columns can shift.
+                        if (content.ContainsKey(item.Key))
+                        {
+                            sb.Append(content[item.Key]);
+                            flag2 = true;
+                        }
+                    }
+                    sb.Append("\n");
+                }
+                return sb.ToString(); 
+            }
+        }
+        public override string ToString()
+        {
+            return resultString;
+        }
+    }
+}
