@@ -564,10 +564,10 @@ namespace Traces
             switch (e.PropertyName)
             {
                 case nameof(DataFile.Level):
-                    if (df.DataFileType == DataFileType.StandardForQuantitation) UpdateCalibrationCurve(df);
+                    if (df.DataFileType == DataFileType.Standard) UpdateCalibrationCurve(df);
                     break;
                 case nameof(DataFile.DataFileType):
-                    if (df.DataFileType == DataFileType.StandardForQuantitation) UpdateCalibrationCurve(df);
+                    if (df.DataFileType == DataFileType.Standard) UpdateCalibrationCurve(df);
                     break;
             }
         }
@@ -632,6 +632,7 @@ namespace Traces
                         target.CalculateAreaForAllDataFiles();
                         Targets.Add(target);
                         target.PropertyChanged += Target_PropertyChanged;
+                        target.PropertyChanged += IntegrationTarget_PropertyChanged;
                         target.IntegrationTimeWindow.PropertyChanged += this.Target_IntegrationTimeWindow_PropertyChanged;
                         return target;
                     default:
