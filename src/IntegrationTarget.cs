@@ -334,7 +334,6 @@ namespace Traces
         public SingleTrace GetAveravedChrom()
         {
             var traceData = TraceData.Average(TargetTraces.Values.Where(traces => traces != null).SelectMany(traces => traces).Select(trace => trace.TraceData).ToList());
-            traceData.OriginalIntensity = traceData.Intensity;
             return new SingleTrace(Transition, traceData, null);
         }
 

@@ -199,6 +199,7 @@ namespace Traces
 
         public IntensityRange IntensityRange(TimeWindow tw = null)
         {
+            if (tw == null) return TraceData.IntensityRange(null);
             TimeWindow inverted = new TimeWindow();
             // tw is given in corrected time and is converted to a raw-time window first.
             inverted.start = Points.Lerp(tw.start, Owner.RetentionTimeAnchorPoints_Inverted, true);
@@ -207,6 +208,7 @@ namespace Traces
         }
         public IntensityRange OriginalIntensityRange(TimeWindow tw = null)
         {
+            if (tw == null) return TraceData.OriginalIntensityRange(null);
             TimeWindow inverted = new TimeWindow();
             inverted.start = Points.Lerp(tw.start, Owner.RetentionTimeAnchorPoints_Inverted, true);
             inverted.end = Points.Lerp(tw.end, Owner.RetentionTimeAnchorPoints_Inverted, true);

@@ -56,7 +56,8 @@ namespace Traces
         public void Subtract(TraceData tracedata, double factor, double startTime = -1, double endTime = -1)
         {
 
-                Intensity = Subtract(this, tracedata, factor, false, startTime, endTime);
+                // Windows that do not overlap give null, which leaves Intensity as it was.
+                Intensity = Subtract(this, tracedata, factor, false, startTime, endTime) ?? Intensity;
         }
         
         public void Smooth(int points)
@@ -88,13 +89,15 @@ namespace Traces
                     double t = trace.Time[i];
                     if (!dic.ContainsKey(t)) {
                         dic[t] = new List<double>();
-                        dic[t].Add(trace.Intensity[i]);
                     }
+                    dic[t].Add(trace.Intensity[i]);
                 } //foreach time
             } //foreach trace
 
-
-            var trace0 = new TraceData(10);
+            // The times come back in ascending order, each with the mean of its intensities.
+            var times = dic.Keys.OrderBy(t => t).ToArray();
+            var trace0 = new TraceData(times.Length) { Time = times, Intensity = times.Select(t => dic[t].Average()).ToArray() };
+            trace0.OriginalIntensity = trace0.Intensity;
             return trace0;
         }
 
@@ -141,6 +144,7 @@ namespace Traces
             intensity = new List<double>(dic.Values);
             trace0.Time = time.ToArray();
             trace0.Intensity = intensity.ToArray();
+            trace0.OriginalIntensity = trace0.Intensity;
 
             return trace0;
         }
@@ -197,7 +201,7 @@ namespace Traces
             {
                 var ts = starttime;
                 var tf = Time[indexFloor];
-                if (ts > tf)
+                if (ts >= tf)
                 {
                     var tc = Time[indexFloor + 1];
                     var If = Intensity[indexFloor];
@@ -218,7 +222,7 @@ namespace Traces
             {
                 var te = endtime;
                 var tc = Time[indexCeiling];
-                if (te < tc)
+                if (te <= tc)
                 {
                     var tf = Time[indexCeiling - 1];
                     var If = Intensity[indexCeiling - 1];
@@ -644,6 +648,7 @@ namespace Traces
                 }
             } 
             newtrace.Time = new_time;
+            newtrace.OriginalIntensity = newtrace.Intensity;
             return newtrace;
         }
 
@@ -783,9 +788,9 @@ namespace Traces
 
                     if (t1 < trace2.Time[j + 1] && t2 < t1)
                     {
-                        newIntensity[i] = trace1.Intensity[i] - factor * (trace2.Intensity[j] * (t1 - t2) +
+                        newIntensity[i] = trace1.Intensity[i] - factor * (trace2.Intensity[j] * (trace2.Time[j + 1] - t1) +
                                                                           trace2.Intensity[j + 1] *
-                                                                          (trace2.Time[j + 1] - t1)) /
+                                                                          (t1 - t2)) /
                                           (trace2.Time[j + 1] - t2);
 
                         break;

@@ -325,7 +325,7 @@ namespace Traces.MU {
                 traceData = TraceData.Cleanup(traceData, true);
             }
 
-            return new SingleTrace(transition, traceData, null);
+            return new SingleTrace(transition, traceData, dataFile);
         }
 
         /// <summary>

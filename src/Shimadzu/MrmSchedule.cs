@@ -185,11 +185,14 @@ namespace Traces.Shimadzu
                     Dictionary<string, string> info = new Dictionary<string, string>();
                     for (int i = 0; i < this.headerItems.Count; i++)
                     {
+                        // MrmChannel reads the long names, so "Q1", "Q3" and "CE" are stored
+                        // under them.
+                        string key = this.headerItems[i] == "Q1" ? "m/z(1)" : this.headerItems[i] == "Q3" ? "m/z(2)" : this.headerItems[i] == "CE" ? "Target Collision Energy" : this.headerItems[i];
                         // A repeated header name stops the whole load at the first data line.
                         // Channels already added stay in Channels.
-                        if (!info.ContainsKey(this.headerItems[i]))
+                        if (!info.ContainsKey(key))
                         {
-                            info.Add(this.headerItems[i], fields[i]);
+                            info.Add(key, fields[i]);
                         }
                         else
                         {
@@ -432,11 +435,10 @@ namespace Traces.Shimadzu
                 {
                     foreach (var seg in foundSegs)
                     {
-                        // The limit counts channels only: a segment takes another event while its
-                        // total stays at or below 128.
-                        if (seg.ChannelCount + evnt.Channels.Count <= 128)
+                        // A segment takes another event while its total stays at or below 128 and
+                        // Segment.AddMrmEvent accepts it; a refused event goes to a new segment.
+                        if (seg.ChannelCount + evnt.Channels.Count <= 128 && seg.AddMrmEvent(evnt))
                         {
-                            seg.AddMrmEvent(evnt);
                             added = true;
                             break;
                         }

@@ -186,10 +186,10 @@ namespace ShimadzuDataConverter
             {
                 line = lines[index++];
                 // Lines that do not match this transition header are skipped. Q3 only needs one
-                // decimal digit here, while the later parse of Q3 takes all of its decimals.
+                // decimal digit here, while col and the later parse of Q3 take all of its decimals.
                 if (Regex.IsMatch(line, @"m/z\t\d+-\d+MS....m/z.\d+\.\d+>\d+\.\d"))
                 {
-                    string col = Regex.Match(line, @"\d+\.\d+>\d+\.\d").ToString();
+                    string col = Regex.Match(line, @"\d+\.\d+>\d+\.\d+").ToString();
                     string q1String = Regex.Match(col, @"\d+\.\d+>").ToString();
                     q1String = q1String.Replace(">", "");
 
@@ -226,15 +226,15 @@ namespace ShimadzuDataConverter
                         Transition tmp = new Transition(q1, q3, polarity);
                         double collisionEnergy;
 
-                        // Without a schedule, or when the event is not an integer, CE stays at
-                        // whatever Transition sets by default.
+                        // Without a schedule, when the event is not an integer, or when the schedule
+                        // has no CE for it (-1), CE stays at whatever Transition sets by default.
                         if ((mrmSchedule != null) && (int.TryParse(sEvent, out int segval)))
                         {
                             // The schedule is looked up with decimal Q1 and Q3 parsed from the
                             // text, not the double values, so that rounding in double does not
                             // affect the match.
                             collisionEnergy = mrmSchedule.CollisionEnergyFromEvent(segval, decimal.Parse(q1String), decimal.Parse(q3String), polarity);
-                            tmp.CE = collisionEnergy;
+                            if (collisionEnergy >= 0) tmp.CE = collisionEnergy;
                         }
 
                         return tmp;

@@ -94,7 +94,7 @@ namespace Traces.Thermo
                         if (ok)
                         {
                             // The tube lens value is optional and stays -1 when it does not parse.
-                            var tmpok = double.TryParse(line[7], out TL);
+                            var tmpok = line.Count > 7 && double.TryParse(line[7], out TL);
                             // Consecutive lines with the same Q1 share one event number; a change
                             // in Q1 moves on to the next number.
                             if (Q1mz != PreviousQ1mz) CurrentScanEventIndexNumber += 1;

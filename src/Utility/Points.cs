@@ -288,7 +288,7 @@ namespace Traces.Utility
         {
             var sumofsquares = input.Select(item => item * item).Sum();
             // An empty input or one that is all zeros gives null.
-            if (sumofsquares != 0) return input.Select(item => item / sumofsquares).ToArray();
+            if (sumofsquares != 0) return input.Select(item => item / Math.Sqrt(sumofsquares)).ToArray();
             return null;
         }
 
