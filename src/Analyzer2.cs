@@ -1723,8 +1723,10 @@ namespace Traces
                     double end = result.Value;
                     String name = channel.RelatedReferencesString + "(" + start.ToString() + "-" + end.ToString() + ")";
                     // A fresh Transition is built so the target does not share the channel's
-                    // instance.
-                    Transition transition = new Transition(channel.Transition.Q1, channel.Transition.Q3, channel.Transition.CE, channel.Transition.Polarity);
+                    // instance. A channel without CE (-1) gives one without CE, as the CE
+                    // constructor would store 1.
+                    Transition transition = channel.Transition.CE < 0 ? new Transition(channel.Transition.Q1, channel.Transition.Q3, channel.Transition.Polarity)
+                        : new Transition(channel.Transition.Q1, channel.Transition.Q3, channel.Transition.CE, channel.Transition.Polarity);
                     IntegrationTarget target = new IntegrationTarget(name, transition, start, end, IntegrationTargetType.Target, this);
                     // Goes through AddTarget directly, so no Targets property notice is raised;
                     // the ObservableCollection still raises its own collection change.
