@@ -64,8 +64,12 @@ namespace Traces.Tests
             var trace = file2.Traces[0];
             trace.TraceData.Smooth(5);
             double smoothed = trace.Integrate(0, 120)[0];
+            // The pass runs in the background; each channel and the final regrouping raise one notice.
+            int notices = 0;
+            analyzer.PropertyChanged += (sender, e) => { if (e.PropertyName == nameof(Analyzer2.GroupedAreasForSelectedChannel)) System.Threading.Interlocked.Increment(ref notices); };
             analyzer.CalculateAreaForDataFile(file2);
-            await WaitUntil(() => Math.Abs(channelA.AreasOfRegionOfInterests[channelA][file2][0].Area - smoothed) < 1e-6);
+            await WaitUntil(() => notices >= analyzer.Channels.Count + 1);
+            Assert.Equal(smoothed, channelA.AreasOfRegionOfInterests[channelA][file2][0].Area, 6);
 
             analyzer.RemoveDataFile(file1);
             Assert.Equal(new[] { channelA }, analyzer.Channels.ToArray());
