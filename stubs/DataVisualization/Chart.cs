@@ -26,6 +26,8 @@ namespace System.Windows.Forms.DataVisualization.Charting
         public List<Series> Series { get; } = new List<Series>();
         public AntiAliasingStyles AntiAliasing { get; set; }
 
+        protected override Size DefaultSize => new Size(300, 300);
+
         public void SaveImage(Stream imageStream, ChartImageFormat format)
         {
             using (var bitmap = new Bitmap(Math.Max(Width, 1), Math.Max(Height, 1)))
