@@ -156,7 +156,7 @@ namespace Traces
             {
                 trace.Targets.Remove(this);
             }
-            return !DataFiles.Contains(df);
+            return true;
         }
 
         /// <summary>
