@@ -1349,7 +1349,10 @@ namespace Traces
                     // names.
                     foreach (var wnd in timeWindows)
                     {
-                        IntegrationTarget output = new IntegrationTarget(nameString, new Transition(q1_center, q3_center, ce_center, polarity), wnd.start, wnd.end, IntegrationTargetType.NotDefined, this);
+                        // A group without CE (-1) gives a row without CE, as the CE constructor
+                        // would store 1.
+                        Transition transition = ce_center < 0 ? new Transition(q1_center, q3_center, polarity) : new Transition(q1_center, q3_center, ce_center, polarity);
+                        IntegrationTarget output = new IntegrationTarget(nameString, transition, wnd.start, wnd.end, IntegrationTargetType.NotDefined, this);
                         outputs.Add(output);
                     }
                     sortedMrms.Clear();
@@ -1495,7 +1498,10 @@ namespace Traces
                     // collected row.
                     foreach (IntegrationTarget libItem in LibraryItems.Where(lib => lib.CompoundName == reference.CompoundName).Where(lib => collections.Count(ch => ch.Transition.IsSimilarTo(lib.Transition, null, false)) == 0))
                     {
-                        Transition tr = new Transition(libItem.Transition.Q1, libItem.Transition.Q3, libItem.Transition.CE, libItem.Transition.Polarity);
+                        // An entry without CE (-1) gives a copy without CE, as the CE constructor
+                        // would store 1.
+                        Transition tr = libItem.Transition.CE < 0 ? new Transition(libItem.Transition.Q1, libItem.Transition.Q3, libItem.Transition.Polarity)
+                            : new Transition(libItem.Transition.Q1, libItem.Transition.Q3, libItem.Transition.CE, libItem.Transition.Polarity);
                         collections.Add(new IntegrationTarget(libItem.CompoundName, tr, start, end, IntegrationTargetType.NotDefined, this));
                     }
                 }

@@ -259,11 +259,13 @@ namespace Traces.Tests
                 Assert.Equal("2.5", row["Start Time"]);
                 Assert.Equal("3.5", row["End Time"]);
                 Assert.Equal("1", row["Event"]);
+                Assert.Equal("0", row["Target Collision Energy"]);
             });
 
             var old = Rows(analyzer.ConfirmationMRMTransitionsOldVersion());
             Assert.Equal(new[] { "100.1", "80.1" }, old.Select(row => row["m/z(2)"]).ToArray());
             Assert.Equal(new[] { "1", "2" }, old.Select(row => row["Event"]).ToArray());
+            Assert.Equal("0", old[1]["Target Collision Energy"]);
             Assert.All(old, row => Assert.Equal("0", row["Start Time"]));
             Assert.All(old, row => Assert.Equal("10", row["End Time"]));
         }
