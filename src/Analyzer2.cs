@@ -1349,10 +1349,7 @@ namespace Traces
                     // names.
                     foreach (var wnd in timeWindows)
                     {
-                        // A group without CE (-1) gives a row without CE, as the CE constructor
-                        // would store 1.
-                        Transition transition = ce_center < 0 ? new Transition(q1_center, q3_center, polarity) : new Transition(q1_center, q3_center, ce_center, polarity);
-                        IntegrationTarget output = new IntegrationTarget(nameString, transition, wnd.start, wnd.end, IntegrationTargetType.NotDefined, this);
+                        IntegrationTarget output = new IntegrationTarget(nameString, NewTransition(q1_center, q3_center, ce_center, polarity), wnd.start, wnd.end, IntegrationTargetType.NotDefined, this);
                         outputs.Add(output);
                     }
                     sortedMrms.Clear();
@@ -1415,6 +1412,14 @@ namespace Traces
 
             header.SetData(list);
             return header.ToString();
+        }
+        /// <summary>
+        /// A CE below 0 (no CE, -1) gives a Transition without CE, as the CE constructor would
+        /// store 1.
+        /// </summary>
+        private static Transition NewTransition(double q1, double q3, double ce, Polarity polarity)
+        {
+            return ce < 0 ? new Transition(q1, q3, polarity) : new Transition(q1, q3, ce, polarity);
         }
         /// <summary>
         /// Older export built from channel traces. It keeps channels with related references whose
@@ -1498,10 +1503,7 @@ namespace Traces
                     // collected row.
                     foreach (IntegrationTarget libItem in LibraryItems.Where(lib => lib.CompoundName == reference.CompoundName).Where(lib => collections.Count(ch => ch.Transition.IsSimilarTo(lib.Transition, null, false)) == 0))
                     {
-                        // An entry without CE (-1) gives a copy without CE, as the CE constructor
-                        // would store 1.
-                        Transition tr = libItem.Transition.CE < 0 ? new Transition(libItem.Transition.Q1, libItem.Transition.Q3, libItem.Transition.Polarity)
-                            : new Transition(libItem.Transition.Q1, libItem.Transition.Q3, libItem.Transition.CE, libItem.Transition.Polarity);
+                        Transition tr = NewTransition(libItem.Transition.Q1, libItem.Transition.Q3, libItem.Transition.CE, libItem.Transition.Polarity);
                         collections.Add(new IntegrationTarget(libItem.CompoundName, tr, start, end, IntegrationTargetType.NotDefined, this));
                     }
                 }
@@ -1729,10 +1731,8 @@ namespace Traces
                     double end = result.Value;
                     String name = channel.RelatedReferencesString + "(" + start.ToString() + "-" + end.ToString() + ")";
                     // A fresh Transition is built so the target does not share the channel's
-                    // instance. A channel without CE (-1) gives one without CE, as the CE
-                    // constructor would store 1.
-                    Transition transition = channel.Transition.CE < 0 ? new Transition(channel.Transition.Q1, channel.Transition.Q3, channel.Transition.Polarity)
-                        : new Transition(channel.Transition.Q1, channel.Transition.Q3, channel.Transition.CE, channel.Transition.Polarity);
+                    // instance.
+                    Transition transition = NewTransition(channel.Transition.Q1, channel.Transition.Q3, channel.Transition.CE, channel.Transition.Polarity);
                     IntegrationTarget target = new IntegrationTarget(name, transition, start, end, IntegrationTargetType.Target, this);
                     // Goes through AddTarget directly, so no Targets property notice is raised;
                     // the ObservableCollection still raises its own collection change.
