@@ -600,6 +600,7 @@ namespace Traces
             // the removed file supplied disappear.
             Channels.RemoveWhere(channel => channel.TargetType == IntegrationTargetType.Channel && channel.TargetTraces.Count(kvp => kvp.Value != null && kvp.Value.Count > 0) == 0);
             while (DataFiles.Remove(datafile)) ;
+            datafile.PropertyChanged -= Datafile_PropertyChanged;
             this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(this.DataFiles)));
         }
 
@@ -1465,10 +1466,10 @@ namespace Traces
                 string name = string.Join(" ", similarChannels.Select(item => item.RelatedReferencesString));
 
                 double ce = 0;
-                if (similarChannels.Count(item => item.Transition.CE >= 0) > 0)
+                if (similarChannels.Count(item => item.Transition.CE > 0) > 0)
                 {
                     // CE is the mean of positive CEs only. It stays 0 when no channel has a
-                    // non-negative CE.
+                    // positive CE.
                     ce = similarChannels.Where(item => item.Transition.CE > 0).Average(item => item.Transition.CE);
                 }
                 // Q1 and Q3 are plain means here, unlike the midpoints used by

@@ -42,12 +42,11 @@ namespace Traces
         /// </summary>
         public static void UpdateCorrectedTimes(RetentionTimeAnchorPoint[] retentionTimeAnchorPoints)
         {
-            // The distinct times are captured before any point is changed, so each group is formed
-            // from the values as they were on entry.
-            var times = retentionTimeAnchorPoints.Select(ap => ap.CorrectedTime).Distinct().ToList();
-            foreach(var time in times)
+            // The groups are formed before any point is changed, so each group holds the points
+            // as they were on entry.
+            var groups = retentionTimeAnchorPoints.GroupBy(ap => ap.CorrectedTime).Select(group => group.ToList()).ToList();
+            foreach(var correspondingPoints in groups)
             {
-                var correspondingPoints = retentionTimeAnchorPoints.Where(ap => ap.CorrectedTime == time).ToList();
                 var averageOriginalTime = correspondingPoints.Select(ap => ap.OriginalTime).Average();
                 foreach(var point in correspondingPoints)
                 {

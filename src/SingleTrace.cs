@@ -219,8 +219,9 @@ namespace Traces
         {
             get
             {
-                // Element 0 of the integration result. First() throws when Time is empty.
-                return Integrate(Time.First(), Time.Last())[0];
+                // Element 0 of the integration result over the raw times, which need no anchor
+                // mapping. First() throws when Time is empty.
+                return TraceData.Integrate(Time.First(), Time.Last())[0];
             }
         }
 

@@ -36,7 +36,7 @@ namespace Traces
         {
             get
             {
-                if (this.Traces[0] != null)
+                if (this.Traces.Count > 0 && this.Traces[0] != null)
                 {
                     return true;
                 }
@@ -186,9 +186,9 @@ namespace Traces
                {
                    this.CalculateAreaForSampleIndex(x);
                    // Files run in parallel, so a data file listed twice has TotalArea updated from
-                   // two threads. Totals also accumulate across calls, since nothing here resets
-                   // them.
-                   DataFiles[x].TotalArea += Areas[x];
+                   // two threads; the lock keeps both additions. Totals also accumulate across
+                   // calls, since nothing here resets them.
+                   lock (DataFiles[x]) DataFiles[x].TotalArea += Areas[x];
                }
             );
         }

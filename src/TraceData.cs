@@ -440,6 +440,7 @@ namespace Traces
             if (time.Length ==0 || intensity.Length == 0 || time.Length != intensity.Length) return -1;
             if (scanwindow <= 0) return -1;
             var peaks = FindPeaks(time, intensity, center, width, scanwindow, heightratio);
+            if (peaks.Length == 0) return -1;
             // FindPeaks returns peak times ascending, so the nearest-item search can be used on
             // them.
             var nearestPeak = peaks[FindIndexOfNearestItem(peaks, center, "center")];

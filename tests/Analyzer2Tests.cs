@@ -268,6 +268,11 @@ namespace Traces.Tests
             Assert.Equal("0", old[1]["Target Collision Energy"]);
             Assert.All(old, row => Assert.Equal("0", row["Start Time"]));
             Assert.All(old, row => Assert.Equal("10", row["End Time"]));
+
+            var zero = new Analyzer2();
+            zero.AddDataFile(await Load("s2", (new Transition(200.1, 100.1, 0, Polarity.Positive), Peak(3, 20000))));
+            await zero.AddLibraryItems(Import(zero, LibraryHeader + "RefA\t200.1\t100.1\t0\tPositive\tC6H12O6\tC2H4O2\tConstantProduct\t0\t10\r\n", IntegrationTargetType.Reference));
+            Assert.Equal("0", Rows(zero.ConfirmationMRMTransitionsOldVersion()).Single()["Target Collision Energy"]);
         }
 
         [Fact]
@@ -351,7 +356,7 @@ namespace Traces.Tests
 
             var a = new RetentionTimeAnchorPoint("x", null, null, 2.0, 5);
             var b = new RetentionTimeAnchorPoint("y", null, null, 2.4, 5);
-            var c = new RetentionTimeAnchorPoint("z", null, null, 7.0, 6);
+            var c = new RetentionTimeAnchorPoint("z", null, null, 7.0, 2.2);
             RetentionTimeAnchorPoint.UpdateCorrectedTimes(new[] { a, b, c });
             Assert.Equal(new[] { 2.2, 2.2, 7.0 }, new[] { a.CorrectedTime, b.CorrectedTime, c.CorrectedTime }.Select(x => Math.Round(x, 9)).ToArray());
 

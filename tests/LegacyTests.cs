@@ -34,6 +34,10 @@ namespace Traces.Tests
             Assert.Equal(new[] { "Light", "LightB", "Heavy", "Other" }, targets.Select(t => t.CompoundName).ToArray());
             Assert.Equal("C6H12O6", targets[0].Formula);
             Assert.Equal(0, targets[0].Transition.CE);
+            var comma = await InCommaCulture(() => Task.FromResult(TargetImporter.ImportTargets(DataPath("legacy_targets.txt"))));
+            Assert.Equal(targets.Select(t => t.Transition.Q1), comma.Select(t => t.Transition.Q1));
+            Assert.Equal(3.5, comma[0].IntegrationEndTime);
+            Assert.False(targets[0].HasTraceData);
 
             var file = await LoadSample("s1");
             var analyzer = new Analyzer();
@@ -189,7 +193,7 @@ namespace Traces.Tests
             Assert.Null(builder.ToString());
             builder.SetHeader(new Dictionary<string, string> { { "n", "Name" }, { "q", "Q1" } });
             builder.SetData(new List<IDictionary<string, string>> { new Dictionary<string, string> { { "n", "A" }, { "q", "1" } }, new Dictionary<string, string> { { "q", "2" } } });
-            Assert.Equal("Name\tQ1\nA\t1\n2\n", builder.ToString());
+            Assert.Equal("Name\tQ1\nA\t1\n\t2\n", builder.ToString());
         }
     }
 }

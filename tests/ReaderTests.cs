@@ -65,6 +65,10 @@ namespace Traces.Tests
             Assert.Equal(-1, negative.Transition.CE);
             Assert.Same(file, negative.Owner);
             Assert.Equal(negative.Intensity, negative.OriginalIntensity);
+            var comma = await InCommaCulture(() => ReadShimadzu(Export, true, false, null));
+            Assert.Equal(new[] { 200.25, 300.5 }, comma.Traces.Select(t => t.Transition.Q1));
+            Assert.Equal(new[] { 100.75, 150.2 }, comma.Traces.Select(t => t.Transition.Q3));
+            Assert.Equal(positive.Time, comma.Traces[0].Time);
 
             var separate = await ReadShimadzu(Export, false, false, null);
             Assert.Equal(3, separate.Traces.Count);
@@ -74,16 +78,21 @@ namespace Traces.Tests
             Assert.Null(await ReadShimadzu("no data here\r\n", false, false, null));
         }
 
+        static Task<DataFile> ReadMu(string text)
+        {
+            return WithFile(text, async path =>
+            {
+                using (var stream = File.OpenRead(path))
+                    return await new MUTextDataHandler().CreateDataFromTextFileAsync(stream, CancellationToken.None);
+            });
+        }
+
         [Fact]
         public async Task Job2_mu_export_becomes_a_data_file_with_its_owner()
         {
             Assert.True(await WithFile(MuExport, MUTextDataHandler.IsValidFileFormat));
             Assert.False(await WithFile(Export, MUTextDataHandler.IsValidFileFormat));
-            var file = await WithFile(MuExport, async path =>
-            {
-                using (var stream = File.OpenRead(path))
-                    return await new MUTextDataHandler().CreateDataFromTextFileAsync(stream, CancellationToken.None);
-            });
+            var file = await ReadMu(MuExport);
 
             Assert.Equal("run2.qgd", file.FileName);
             Assert.Equal("1", file.FileInfo["Version"]);
@@ -93,12 +102,11 @@ namespace Traces.Tests
             Assert.Equal(new double[] { 100, 200, 50 }, trace.OriginalIntensity);
             Assert.Same(file, trace.Owner);
             Assert.Equal(8250, trace.TotalArea, 9);
-            var miscounted = await WithFile(MuExport.Replace("# of Points\t3", "# of Points\t4"), async path =>
-            {
-                using (var stream = File.OpenRead(path))
-                    return await new MUTextDataHandler().CreateDataFromTextFileAsync(stream, CancellationToken.None);
-            });
+            var miscounted = await ReadMu(MuExport.Replace("# of Points\t3", "# of Points\t4"));
             Assert.Null(miscounted.Traces.Single().TraceData);
+            var comma = (await InCommaCulture(() => ReadMu(MuExport.Replace("m/z\t150.10", "m/z\t150.15")))).Traces.Single();
+            Assert.Equal(150.15, comma.Transition.Q1);
+            Assert.Equal(trace.Time, comma.Time);
         }
 
         [Fact]
@@ -152,19 +160,25 @@ namespace Traces.Tests
             return copy;
         }
 
+        static async Task<bool> LoadSchedule(MrmSchedule schedule, string text)
+        {
+            var path = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllText(path, text);
+                using (var stream = File.OpenRead(path))
+                    return await schedule.LoadChannelsFromFileStream(stream);
+            }
+            finally { File.Delete(path); }
+        }
+
         [Fact]
         public async Task Job4_schedule_events_segments_and_collision_energy()
         {
             var schedule = new MrmSchedule();
-            var path = Path.GetTempFileName();
-            try
-            {
-                File.WriteAllText(path, "Name\tType\tPolarity\tm/z(1)\tm/z(2)\tTarget Collision Energy\tStart Time\tEnd Time\r\n"
-                    + "A\t0\t0\t200.1\t100.1\t-20\t1\t3\r\nB\t0\t0\t210.1\t110.1\t-30\t1\t3\r\nC\t0\t1\t300.2\t150.2\t25\t2\t4\r\n");
-                using (var stream = File.OpenRead(path))
-                    Assert.True(await schedule.LoadChannelsFromFileStream(stream));
-            }
-            finally { File.Delete(path); }
+            Assert.True(await LoadSchedule(schedule, "Name\tType\tPolarity\tm/z(1)\tm/z(2)\tTarget Collision Energy\tStart Time\tEnd Time\r\n"
+                + "A\t0\t0\t200.1\t100.1\t-20\t1\t3\r\nB\t0\t0\t210.1\t110.1\t-30\t1\t3\r\nC\t0\t1\t300.2\t150.2\t25\t2\t4\r\n"));
+            Assert.False(await LoadSchedule(new MrmSchedule(), "Name\tType\tm/z(1)\tm/z(2)\tTarget Collision Energy\tStart Time\tEnd Time\r\nA\t0\t200.1\t100.1\t-20\t1\t3\r\n"));
 
             Assert.Equal(3, schedule.Channels.Count);
             Assert.Equal(2, schedule.AssignChannelsToEvents());

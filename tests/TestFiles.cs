@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -67,6 +68,17 @@ namespace Traces.Tests
             var lines = table.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
             var header = lines[0].Split('\t');
             return lines.Skip(1).Select(line => header.Zip(line.Split('\t'), (key, value) => new { key, value }).ToDictionary(x => x.key, x => x.value)).ToList();
+        }
+
+        /// <summary>
+        /// Runs read under a culture whose decimal separator is a comma, then restores the culture.
+        /// </summary>
+        public static async Task<T> InCommaCulture<T>(Func<Task<T>> read)
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { return await read(); }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
 
         public static async Task WaitUntil(Func<bool> condition)

@@ -32,6 +32,9 @@ namespace Traces.Tests
             Assert.Equal(1000 * Math.Exp(-Math.Pow(0.5 / 0.2, 2) / 2), result[3], 6);
             Assert.Equal(result[0] - 60 * result[3], result[2], 6);
             Assert.Equal(1000 * 0.2 * Math.Sqrt(2 * Math.PI) * 60, trace.TotalArea, 0);
+            file.AddRetentionTimeAnchor(null, 2.0, 9.0);
+            Assert.Equal(1000 * 0.2 * Math.Sqrt(2 * Math.PI) * 60, trace.TotalArea, 0);
+            file.ClearRetentionTimeAnchors();
             Assert.Equal(1000, trace.TraceData.Height(2.5, 3.5), 6);
 
             var shape = trace.Shape(2.6, 3.4, 100, 4);
@@ -106,6 +109,7 @@ namespace Traces.Tests
 
             Assert.Equal(3, TraceData.FindIndexOfHighestPeak(time, trace.Intensity, 3, 4, 1.5, 0));
             Assert.Equal(3, TraceData.FindIndexOfNearestPeak(time, trace.Intensity, 3, 4, 1.5, 0));
+            Assert.Equal(-1, TraceData.FindIndexOfNearestPeak(time, time, 3, 4, 1.5, 0));
             Assert.Equal(new[] { 3.0, 5.0 }, TraceData.FindPeaks(time, trace.Intensity, 3, 4, 1.5, 0));
             Assert.Equal(-1, TraceData.FindIndexOfHighestPeak(time, trace.Intensity, 3, 4, 0, 0));
             Assert.Equal(2, TraceData.FindIndexOfNearestItem(time, 2.4, ""));
@@ -215,6 +219,8 @@ namespace Traces.Tests
             Assert.False(LeastSquareRegression.LinearFit(new double[] { 0, 2 }, new double[] { 3, 5 }, out a, out b, LSRWeighting.X));
             Assert.False(LeastSquareRegression.LinearFit(new double[] { 1, 2 }, new double[] { 3, 5 }, out a, out b, LSRWeighting.nothing, new double[] { 1, 0 }));
             Assert.False(LeastSquareRegression.LinearFit(new double[] { 1, 2 }, new double[] { 3 }, out a, out b, LSRWeighting.nothing));
+            Assert.False(LeastSquareRegression.LinearFit(new double[] { 2, 2 }, new double[] { 3, 5 }, out a, out b, LSRWeighting.nothing));
+            Assert.Equal(0, a);
             Assert.Equal(3, LeastSquareRegression.GetYtoXFunc(new double[] { 1, 2, 4 }, new double[] { 3, 5, 9 }, out a, out b, LSRWeighting.XX)(7), 9);
             Assert.Null(LeastSquareRegression.GetYtoXFunc(new double[] { 1, 2 }, new double[] { 3, 3 }, out a, out b, LSRWeighting.nothing));
         }

@@ -139,10 +139,10 @@ namespace Traces.Formula {
                     ProductIonFormula = MS2Formula;
                     break;
                 default:
-                    // With an undefined type, both parts are empty dictionaries; any nonzero shift
-                    // then throws a missing-key error.
-                    ProductIonFormula = new Dictionary<string, int>();
-                    FragmentFormula = new Dictionary<string, int>();
+                    // With an undefined type, both parts hold no atoms, as the empty formulas of
+                    // the string overload do.
+                    ProductIonFormula = new Dictionary<string, int> { { "C", 0 }, { "H", 0 }, { "N", 0 }, { "O", 0 } };
+                    FragmentFormula = new Dictionary<string, int>(ProductIonFormula);
                     break;
             }
 

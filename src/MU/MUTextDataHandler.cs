@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading;
 using System.IO;
 using System.Linq;
@@ -230,7 +231,7 @@ namespace Traces.MU {
                         case "m/z":
                             // Any field that cannot be parsed abandons the whole section and
                             // returns null; index is left at that line.
-                            if (!double.TryParse(contents[1], out precursorMz)) return null;
+                            if (!double.TryParse(contents[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out precursorMz)) return null;
                             break;
                         case "Uunit":
                             string unit = contents[1];
@@ -268,14 +269,14 @@ namespace Traces.MU {
                         case "# of Points":
                             // The point count is parsed as a double and rounded, so a value such
                             // as "350.0" is accepted.
-                            if (!double.TryParse(contents[1], out d_ep)) return null; // double dummy
+                            if (!double.TryParse(contents[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out d_ep)) return null; // double dummy
                             expectedPoints = (int)Math.Round(d_ep);
                             break;
                         case "Start Time":
-                            if (!double.TryParse(contents[1], out startTime)) return null;
+                            if (!double.TryParse(contents[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out startTime)) return null;
                             break;
                         case "End Time":
-                            if (!double.TryParse(contents[1], out endTime)) return null;
+                            if (!double.TryParse(contents[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out endTime)) return null;
                             break;
                         case "R.Time":
                             // Only an intensity column titled "Absolute Intensity" is accepted.
@@ -341,7 +342,7 @@ namespace Traces.MU {
             while (index < lines.Count && !string.IsNullOrWhiteSpace(lines[index])) {
                 double t, y;
                 string[] contents = lines[index].Split(new char[] { '\t', '\r' }, StringSplitOptions.RemoveEmptyEntries);
-                if (contents.Count() > 1 && double.TryParse(contents[0], out t) && double.TryParse(contents[1], out y)) {
+                if (contents.Count() > 1 && double.TryParse(contents[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out t) && double.TryParse(contents[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out y)) {
                     // Times in seconds are converted to minutes, so 90 s becomes 1.5.
                     if (timeunit == TimeUnit.Seconds) t = t / 60d;
                     // A repeated time overwrites the earlier point, which lowers the count and
@@ -420,7 +421,7 @@ namespace Traces.MU {
                     // All parts must have matched, otherwise the line is skipped.
                     if (text != string.Empty && preString != string.Empty && proIonMZ != string.Empty && intString != string.Empty) {
                         preIonMZ = preString;
-                        mzStep = double.Parse(proIonMZ);
+                        mzStep = double.Parse(proIonMZ, CultureInfo.InvariantCulture);
                         CE = text.Substring(2, 1); // polarity covered in "()" string
                         switch (CE) {
                             case "+":
@@ -444,8 +445,8 @@ namespace Traces.MU {
                                 p = Polarity.NotDefined;
                                 break;
                         }
-                        double precursorMz = double.Parse(preIonMZ);
-                        mzStep = double.Parse(proIonMZ);
+                        double precursorMz = double.Parse(preIonMZ, CultureInfo.InvariantCulture);
+                        mzStep = double.Parse(proIonMZ, CultureInfo.InvariantCulture);
                         return new Transition(precursorMz, mzStep, p);
                     }
                 }
@@ -511,8 +512,8 @@ namespace Traces.MU {
                 index++;
                 if (line != null) {
                     string[] columns = line.Split(delimiterLine);
-                    time[i] = double.Parse(columns[0]);
-                    intensity[i] = double.Parse(columns[1]);
+                    time[i] = double.Parse(columns[0], CultureInfo.InvariantCulture);
+                    intensity[i] = double.Parse(columns[1], CultureInfo.InvariantCulture);
                 }
             }
 

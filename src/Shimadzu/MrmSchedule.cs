@@ -235,8 +235,8 @@ namespace Traces.Shimadzu
                         string remaining = await reader.ReadToEndAsync();
                         // ReadLine removed the first line break, so the line is rejoined with
                         // CRLF, the only separator LoadChannelsFromString splits on.
-                        LoadChannelsFromString(firstLine + "\r\n" + remaining);
-                        return true;
+                        // Any error from the string parser means the file was not loaded properly.
+                        return LoadChannelsFromString(firstLine + "\r\n" + remaining).Length == 0;
                     }
                     return false;
 

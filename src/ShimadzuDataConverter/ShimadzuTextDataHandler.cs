@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.IO;
@@ -204,8 +205,8 @@ namespace ShimadzuDataConverter
 
                     if (polarityString != string.Empty && q1String != string.Empty && q3String != string.Empty && sEvent != string.Empty)
                     {
-                        double q1 = double.Parse(q1String);
-                        double q3 = double.Parse(q3String);
+                        double q1 = double.Parse(q1String, CultureInfo.InvariantCulture);
+                        double q3 = double.Parse(q3String, CultureInfo.InvariantCulture);
 
                         // The sign is the third character of the matched "(X?)" group, so a
                         // polarity other than + or - is stored as NotDefined rather than rejected.
@@ -233,7 +234,7 @@ namespace ShimadzuDataConverter
                             // The schedule is looked up with decimal Q1 and Q3 parsed from the
                             // text, not the double values, so that rounding in double does not
                             // affect the match.
-                            collisionEnergy = mrmSchedule.CollisionEnergyFromEvent(segval, decimal.Parse(q1String), decimal.Parse(q3String), polarity);
+                            collisionEnergy = mrmSchedule.CollisionEnergyFromEvent(segval, decimal.Parse(q1String, CultureInfo.InvariantCulture), decimal.Parse(q3String, CultureInfo.InvariantCulture), polarity);
                             if (collisionEnergy >= 0) tmp.CE = collisionEnergy;
                         }
 
@@ -296,8 +297,8 @@ namespace ShimadzuDataConverter
                 if (line != null)
                 {
                     string[] theArray = line.Split(tab);
-                    time[i] = double.Parse(theArray[0]);
-                    intensity[i] = double.Parse(theArray[1]);
+                    time[i] = double.Parse(theArray[0], CultureInfo.InvariantCulture);
+                    intensity[i] = double.Parse(theArray[1], CultureInfo.InvariantCulture);
                    
                 }
             }

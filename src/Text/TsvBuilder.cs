@@ -44,13 +44,13 @@ namespace Traces.Text
                     foreach(var item in header)
                     {
                         if (flag2) sb.Append("\t");
-                        // A key missing from a row writes no cell. The next cell then gets a tab
-                        // only if an earlier cell in the row was written, so columns can shift.
+                        // A key missing from a row writes an empty cell, so the columns stay in
+                        // place.
                         if (content.ContainsKey(item.Key))
                         {
                             sb.Append(content[item.Key]);
-                            flag2 = true;
                         }
+                        flag2 = true;
                     }
                     sb.Append("\n");
                 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.IO;
 using Traces.Formula;
@@ -107,16 +108,16 @@ namespace Traces.TextFileHandler
                     switch (thisheader.Key)
                     {
                         case "Q1":
-                            Q1 = double.Parse(words[thisheader.Value]);
+                            Q1 = double.Parse(words[thisheader.Value], CultureInfo.InvariantCulture);
                             break;
                         case "Q3":
-                            Q3 = double.Parse(words[thisheader.Value]);
+                            Q3 = double.Parse(words[thisheader.Value], CultureInfo.InvariantCulture);
                             break;
                         case "CE":
                             // Rows shorter than the header throw IndexOutOfRangeException when a
                             // cell is read.
                             if(words[thisheader.Value] != "")
-                                CE = double.Parse(words[thisheader.Value]);
+                                CE = double.Parse(words[thisheader.Value], CultureInfo.InvariantCulture);
                             break;
                         case "Polarity":
                             // Polarity and MS2FormulaType match the exact, case-sensitive text;
@@ -144,10 +145,10 @@ namespace Traces.TextFileHandler
                             else ms2FormulaType = MS2FormulaType.NotDefined;
                             break;
                         case "IntegrationStartTime":
-                            integrationStartTime = double.Parse(words[thisheader.Value]);
+                            integrationStartTime = double.Parse(words[thisheader.Value], CultureInfo.InvariantCulture);
                             break;
                         case "IntegrationEndTime":
-                            integrationEndTime = double.Parse(words[thisheader.Value]);
+                            integrationEndTime = double.Parse(words[thisheader.Value], CultureInfo.InvariantCulture);
                             break;
                         default:
                             break;

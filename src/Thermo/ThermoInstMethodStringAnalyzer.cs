@@ -56,9 +56,10 @@ namespace Traces.Thermo
                         var ok = int.TryParse(line[0].Replace(":", ""), out CurrentScanEventsSectionNumber);
                         // The skimmer offset is read from the token after "Offset". If "Offset" is
                         // missing, FindIndex returns -1, so the index becomes 0 and line[0] is
-                        // parsed instead.
+                        // parsed instead; that fails, and the offset goes back to -1 (unset).
                         var offsetIndex = line.FindIndex(item => item == "Offset") + 1;
                         var ok3 = double.TryParse(line[offsetIndex].Replace(",", ""), out skimmerOffset);
+                        if (!ok3) skimmerOffset = -1;
 
                         if (line[1] == "+") polarity = Polarity.Positive;
                         else if (line[1] == "-") polarity = Polarity.Negative;
@@ -95,6 +96,7 @@ namespace Traces.Thermo
                         {
                             // The tube lens value is optional and stays -1 when it does not parse.
                             var tmpok = line.Count > 7 && double.TryParse(line[7], out TL);
+                            if (!tmpok) TL = -1;
                             // Consecutive lines with the same Q1 share one event number; a change
                             // in Q1 moves on to the next number.
                             if (Q1mz != PreviousQ1mz) CurrentScanEventIndexNumber += 1;

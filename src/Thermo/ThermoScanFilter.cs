@@ -105,14 +105,17 @@ namespace Traces.Thermo
             FilterString = filterString;
         }
         /// <summary>
-        /// The ionization mode, the source CID value, SrmQ1 and SrmQ3s are not reset here. A new
-        /// filter string therefore adds more ranges to SrmQ3s.
+        /// Resets everything parsed from the previous filter string.
         /// </summary>
         private void InitParams()
         {
+            _ionizationMode = IonizationMode.NotDefined;
             _polarity = Polarity.NotDefined;
             _scanType = ScanType.NotDefined;
+            SrmQ1 = 0;
+            SrmQ3s.Clear();
             _sourceCID = false;
+            _sourceCIDValue = 0;
         }
 
         private void ParseFilterString()

@@ -71,6 +71,8 @@ namespace Traces.Utility
             // Example, unweighted points (1,3) and (2,5): sum1 2, sumx 3, sumy 8, sumXY 13, sumXX
             // 5. Then det is 1, a is 2 and b is 1, giving y = 2x + 1.
             det = (sum1 * sumXX) - (sumx * sumx);
+            // All x equal, or a single point, leaves no line to fit.
+            if (det == 0) return false;
             a = ((sum1 * sumXY) - (sumx * sumy)) / det;
             b = ((sumXX * sumy) - (sumx * sumXY)) / det;
 

@@ -336,7 +336,7 @@ namespace Traces.Utility
                     continue;
                 }
                 
-                var max2 = item.Max();
+                var max2 = item.DefaultIfEmpty().Max();
 
                 int length = item.Count() < template.Count() ? item.Count() : template.Count();
 
