@@ -160,16 +160,13 @@ namespace Traces.Tests
             return copy;
         }
 
-        static async Task<bool> LoadSchedule(MrmSchedule schedule, string text)
+        static Task<bool> LoadSchedule(MrmSchedule schedule, string text)
         {
-            var path = Path.GetTempFileName();
-            try
+            return WithFile(text, async path =>
             {
-                File.WriteAllText(path, text);
                 using (var stream = File.OpenRead(path))
                     return await schedule.LoadChannelsFromFileStream(stream);
-            }
-            finally { File.Delete(path); }
+            });
         }
 
         [Fact]
