@@ -205,7 +205,7 @@ namespace Traces
                     // The scan stops at the first later target whose Q1 is more than
                     // DepthOfDeisotoping + 0.2 above this one. For example, with Q1 = 180.0 and
                     // depth 2, a target at 182.3 ends the scan, while 182.1 is still checked.
-                    if (Targets[i].Transition.Q1 < (Targets[j].Transition.Q1 - Targets[i].DepthOfDeisotoping - 0.2))
+                    if (Targets[i].Transition.Q1 < (Targets[j].Transition.Q1 - Targets[i].DepthOfDeisotoping - Constants.Q1Tolerance))
                     {
                         // There won't be interference from targets higher than the i'th one. So we break.
                         break;

@@ -50,7 +50,7 @@ namespace Traces
             // in descending order.
             for (int i = Targets.Count - 1; i >= 0; i--)
             {
-                if (Q1diffs[i] <= 0.2)
+                if (Q1diffs[i] <= Constants.Q1Tolerance)
                 {
                     larger_Q1.Add(Targets[i].Transition.Q1);
                     larger_index.Add(i);

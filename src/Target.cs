@@ -73,7 +73,7 @@ namespace Traces
             this.IntegrationEndTime = endTime;
             this.AcquisitionStartTime = startTime;
             this.AcquisitionEndTime = endTime;
-            this.DepthOfDeisotoping = 10;
+            this.DepthOfDeisotoping = Constants.DepthOfDeisotoping;
             this.IsUsedForDeisotoping = true;
             this.NoResultsRequired = false;
             this.DeisotopeByQ1MassValue = false;
@@ -220,31 +220,31 @@ namespace Traces
             if(this.Transition.Polarity != anotherTarget.Transition.Polarity) { return 0.0; }
             
             // CE should be in the range of given tolerance
-            if(this.Transition.CE - anotherTarget.Transition.CE > 0.2 || anotherTarget.Transition.CE - this.Transition.CE > 0.2) { return 0.0; }
+            if(this.Transition.CE - anotherTarget.Transition.CE > Constants.CETolerance || anotherTarget.Transition.CE - this.Transition.CE > Constants.CETolerance) { return 0.0; }
 
             // Q1 and Q3 should be larger than or equal to ones of the isotope
-            if(this.Transition.Q1 + 1 > anotherTarget.Transition.Q1 + 0.2 || this.Transition.Q3 > anotherTarget.Transition.Q3 + 0.2) { return 0.0; }
+            if(this.Transition.Q1 + 1 > anotherTarget.Transition.Q1 + Constants.Q1Tolerance || this.Transition.Q3 > anotherTarget.Transition.Q3 + Constants.Q3Tolerance) { return 0.0; }
 
             // Q1 should not be of which the exact mass is larger than the Q1 of the target
-            if(this.Transition.Q1 + this.DepthOfDeisotoping + 0.2 < anotherTarget.Transition.Q1) { return 0.0; }
+            if(this.Transition.Q1 + this.DepthOfDeisotoping + Constants.Q1Tolerance < anotherTarget.Transition.Q1) { return 0.0; }
 
             // Q1 should not be of which the exact mass is smaller than the Q1 of the target
-            double tempDiff = anotherTarget.Transition.Q1 - this.Transition.Q1;
+            double diffQ1 = anotherTarget.Transition.Q1 - this.Transition.Q1;
             // The mass difference is split into whole steps plus a remainder that must lie within
             // ±0.2. For example, a Q1 difference of 2.05 gives a step count of 2 and a remainder
             // of 0.05.
-            int tempDiffInt = (int)Math.Round(tempDiff, 0, MidpointRounding.AwayFromZero);
-            tempDiff = tempDiff - tempDiffInt;
-            if(tempDiff + 0.2 < 0 || tempDiff - 0.2 > 0) { return 0.0; }
+            int stepQ1 = (int)Math.Round(diffQ1, 0, MidpointRounding.AwayFromZero);
+            diffQ1 = diffQ1 - stepQ1;
+            if(diffQ1 + Constants.Q1Tolerance < 0 || diffQ1 - Constants.Q1Tolerance > 0) { return 0.0; }
 
             // Q3 should not be of which the exact mass is off from the Q3 of the target
-            double tempDiff2 = anotherTarget.Transition.Q3 - this.Transition.Q3;
-            int tempDiff2Int = (int)Math.Round(tempDiff2, 0, MidpointRounding.AwayFromZero);
-            tempDiff2 = tempDiff2 - tempDiff2Int;
-            if(tempDiff2 + 0.2 < 0 || tempDiff2 - 0.2 > 0) { return 0.0; }
+            double diffQ3 = anotherTarget.Transition.Q3 - this.Transition.Q3;
+            int stepQ3 = (int)Math.Round(diffQ3, 0, MidpointRounding.AwayFromZero);
+            diffQ3 = diffQ3 - stepQ3;
+            if(diffQ3 + Constants.Q3Tolerance < 0 || diffQ3 - Constants.Q3Tolerance > 0) { return 0.0; }
 
             // Check MS2FormulaType that constant product or constant neutral loss is concerned and return contribution
-            return Isotope.iRatio(this.Formula, this.MS2Formula, this.MS2FormulaType, this.DepthOfDeisotoping, tempDiffInt, tempDiff2Int);
+            return Isotope.iRatio(this.Formula, this.MS2Formula, this.MS2FormulaType, this.DepthOfDeisotoping, stepQ1, stepQ3);
         }
     }
 }
