@@ -288,13 +288,13 @@ namespace Traces
         /// <returns></returns>
         public int CountDeisotopingNumbers()
         {
-            var noTimes = 0;
+            var count = 0;
             foreach (var target in Targets)
             {
-                noTimes += target.DeisotopeTargets.Count();
+                count += target.DeisotopeTargets.Count();
             }
 
-            return noTimes;
+            return count;
         }
 
 

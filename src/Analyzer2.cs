@@ -980,12 +980,12 @@ namespace Traces
                 dict.Add("Variant", "Variant");
                 header.SetHeader(dict);
                 List<IDictionary<string, string>> list = new List<IDictionary<string, string>>();
-                var TotalAreas = new Dictionary<DataFile, double>();
+                var totalAreas = new Dictionary<DataFile, double>();
                 foreach (var df in this.DataFiles)
                 {
                     // Chromatograms_TotalArea comes from GetTotalSignal, while Sample_TotalArea is
                     // the stored df.TotalArea; these are separate values.
-                    TotalAreas[df] = df.GetTotalSignal();
+                    totalAreas[df] = df.GetTotalSignal();
                 }
                 foreach (var channel in this.Channels.OrderBy(item => item.Transition))
                 {
@@ -1001,54 +1001,54 @@ namespace Traces
                                 for (int i = 0; i < channel.TargetTraces[df].Count; i++)
                                 {
                                     var trc = channel.TargetTraces[df];
-                                    Dictionary<string, string> dictionary2 = new Dictionary<string, string>();
-                                    if (this.IsDeisotoped) { dictionary2.Add("IsDeisotoped", "Deisotoped"); }
-                                    else { dictionary2.Add("IsDeisotoped", "NotDeisotoped"); }
-                                    dictionary2.Add("SampleName", df.SampleName);
-                                    dictionary2.Add("FileName", df.FileName);
-                                    dictionary2.Add("Target", channel.CompoundName);
-                                    dictionary2.Add("PutativeCompoundNames", channel.RelatedReferencesString);
-                                    dictionary2.Add("Polarity", channel.Transition.Polarity.ToString());
-                                    dictionary2.Add("MS2Type", channel.MS2FormulaType.ToString());
-                                    dictionary2.Add("Q1", channel.Transition.Q1.ToString());
-                                    dictionary2.Add("Q1(actual)", trc[i].Transition.Q1.ToString());
-                                    dictionary2.Add("Q3", channel.Transition.Q3.ToString());
-                                    dictionary2.Add("Q3(actual)", trc[i].Transition.Q3.ToString());
-                                    if (channel.Transition.CE < 0) dictionary2.Add("CE", "n.a."); else dictionary2.Add("CE", channel.Transition.CE.ToString());
-                                    if (trc[i].Transition.CE < 0) dictionary2.Add("CE(actual)", "n.a."); else dictionary2.Add("CE(actual)", trc[i].Transition.CE.ToString());
-                                    dictionary2.Add("Integration_StartTime", channel.IntegrationTimeWindow.start.ToString());
+                                    Dictionary<string, string> row = new Dictionary<string, string>();
+                                    if (this.IsDeisotoped) { row.Add("IsDeisotoped", "Deisotoped"); }
+                                    else { row.Add("IsDeisotoped", "NotDeisotoped"); }
+                                    row.Add("SampleName", df.SampleName);
+                                    row.Add("FileName", df.FileName);
+                                    row.Add("Target", channel.CompoundName);
+                                    row.Add("PutativeCompoundNames", channel.RelatedReferencesString);
+                                    row.Add("Polarity", channel.Transition.Polarity.ToString());
+                                    row.Add("MS2Type", channel.MS2FormulaType.ToString());
+                                    row.Add("Q1", channel.Transition.Q1.ToString());
+                                    row.Add("Q1(actual)", trc[i].Transition.Q1.ToString());
+                                    row.Add("Q3", channel.Transition.Q3.ToString());
+                                    row.Add("Q3(actual)", trc[i].Transition.Q3.ToString());
+                                    if (channel.Transition.CE < 0) row.Add("CE", "n.a."); else row.Add("CE", channel.Transition.CE.ToString());
+                                    if (trc[i].Transition.CE < 0) row.Add("CE(actual)", "n.a."); else row.Add("CE(actual)", trc[i].Transition.CE.ToString());
+                                    row.Add("Integration_StartTime", channel.IntegrationTimeWindow.start.ToString());
                                     var ist = Points.Lerp(channel.IntegrationTimeWindow.start, df.RetentionTimeAnchorPoints_Inverted, true);
-                                    dictionary2.Add("Integration_StartTime(actual)", ist.ToString());
-                                    dictionary2.Add("Integration_EndTime", channel.IntegrationTimeWindow.end.ToString());
+                                    row.Add("Integration_StartTime(actual)", ist.ToString());
+                                    row.Add("Integration_EndTime", channel.IntegrationTimeWindow.end.ToString());
                                     var iet = Points.Lerp(channel.IntegrationTimeWindow.end, df.RetentionTimeAnchorPoints_Inverted, true);
-                                    dictionary2.Add("Integration_EndTime(actual)", iet.ToString());
-                                    dictionary2.Add("Chromatogram_StartTime", trc[i].StartTime.ToString());
-                                    dictionary2.Add("Chromatogram_EndTime", trc[i].EndTime.ToString());
+                                    row.Add("Integration_EndTime(actual)", iet.ToString());
+                                    row.Add("Chromatogram_StartTime", trc[i].StartTime.ToString());
+                                    row.Add("Chromatogram_EndTime", trc[i].EndTime.ToString());
                                     if (channel.AreasOfRegionOfInterests[channel][df][i].Area >= 0)
                                     {
-                                        dictionary2.Add("Area", channel.AreasOfRegionOfInterests[channel][df][i].Area.ToString());
+                                        row.Add("Area", channel.AreasOfRegionOfInterests[channel][df][i].Area.ToString());
                                     }
                                     else
                                     {
-                                        dictionary2.Add("Area", "n.a.");
+                                        row.Add("Area", "n.a.");
                                     }
-                                    dictionary2.Add("Sample_TotalArea", df.TotalArea.ToString());
+                                    row.Add("Sample_TotalArea", df.TotalArea.ToString());
                                     if (channel.AreasOfRegionOfInterests[channel][df][i].Area >= 0)
                                     {
                                         // Example: an area of 250 in a file with TotalArea
                                         // 5,000,000 gives 50 ppm. A TotalArea of 0 writes
                                         // Infinity, or NaN for 0/0, rather than throwing.
-                                        dictionary2.Add("Fraction(ppm)", ((1000000d * channel.AreasOfRegionOfInterests[channel][df][i].Area) / df.TotalArea).ToString());
+                                        row.Add("Fraction(ppm)", ((1000000d * channel.AreasOfRegionOfInterests[channel][df][i].Area) / df.TotalArea).ToString());
                                     }
                                     else
                                     {
-                                        dictionary2.Add("Fraction(ppm)", "n.a.");
+                                        row.Add("Fraction(ppm)", "n.a.");
                                     }
-                                    dictionary2.Add("Chromatogram_TotalArea", trc[i].TotalArea.ToString());
-                                    dictionary2.Add("Chromatograms_TotalArea", TotalAreas[df].ToString());
-                                    dictionary2.Add("Chromatogram_MaxIntensity", trc[i].Intensity.Max().ToString());
-                                    dictionary2.Add("Variant", i.ToString());
-                                    list.Add(dictionary2);
+                                    row.Add("Chromatogram_TotalArea", trc[i].TotalArea.ToString());
+                                    row.Add("Chromatograms_TotalArea", totalAreas[df].ToString());
+                                    row.Add("Chromatogram_MaxIntensity", trc[i].Intensity.Max().ToString());
+                                    row.Add("Variant", i.ToString());
+                                    list.Add(row);
                                 }
                             }
                         }
@@ -1102,10 +1102,10 @@ namespace Traces
                 dict.Add("Variant", "Variant");
                 header.SetHeader(dict);
                 List<IDictionary<string, string>> list = new List<IDictionary<string, string>>();
-                var TotalAreas = new Dictionary<DataFile, double>();
+                var totalAreas = new Dictionary<DataFile, double>();
                 foreach (var df in this.DataFiles)
                 {
-                    TotalAreas[df] = df.GetTotalSignal();
+                    totalAreas[df] = df.GetTotalSignal();
                 }
                 foreach (var target in this.Targets.OrderBy(item => item.Transition))
                 {
@@ -1122,31 +1122,31 @@ namespace Traces
                                         for (int i = 0; i < channel.TargetTraces[df].Count; i++)
                                         {
                                             var trc = channel.TargetTraces[df];
-                                            Dictionary<string, string> dictionary2 = new Dictionary<string, string>();
-                                            if (this.IsDeisotoped) { dictionary2.Add("IsDeisotoped", "Deisotoped"); }
-                                            else { dictionary2.Add("IsDeisotoped", "NotDeisotoped"); }
-                                            dictionary2.Add("SampleName", df.SampleName);
-                                            dictionary2.Add("FileName", df.FileName);
-                                            dictionary2.Add("Target", target.CompoundName);
-                                            if (target.NormalizedByTarget != null) { dictionary2.Add("InternalStandard", target.NormalizedByTarget.CompoundName); }
-                                            else { dictionary2.Add("InternalStandard", "n.a."); }
-                                            dictionary2.Add("PutativeCompoundNames", channel.RelatedReferencesString);
-                                            dictionary2.Add("Polarity", target.Transition.Polarity.ToString());
-                                            dictionary2.Add("MS2Type", target.MS2FormulaType.ToString());
-                                            dictionary2.Add("Q1", target.Transition.Q1.ToString());
-                                            dictionary2.Add("Q1(actual)", trc[i].Transition.Q1.ToString());
-                                            dictionary2.Add("Q3", target.Transition.Q3.ToString());
-                                            dictionary2.Add("Q3(actual)", trc[i].Transition.Q3.ToString());
-                                            if (target.Transition.CE < 0) dictionary2.Add("CE", "n.a."); else dictionary2.Add("CE", target.Transition.CE.ToString());
-                                            if (trc[i].Transition.CE < 0) dictionary2.Add("CE(actual)", "n.a."); else dictionary2.Add("CE(actual)", trc[i].Transition.CE.ToString());
-                                            dictionary2.Add("Integration_StartTime", target.IntegrationTimeWindow.start.ToString());
+                                            Dictionary<string, string> row = new Dictionary<string, string>();
+                                            if (this.IsDeisotoped) { row.Add("IsDeisotoped", "Deisotoped"); }
+                                            else { row.Add("IsDeisotoped", "NotDeisotoped"); }
+                                            row.Add("SampleName", df.SampleName);
+                                            row.Add("FileName", df.FileName);
+                                            row.Add("Target", target.CompoundName);
+                                            if (target.NormalizedByTarget != null) { row.Add("InternalStandard", target.NormalizedByTarget.CompoundName); }
+                                            else { row.Add("InternalStandard", "n.a."); }
+                                            row.Add("PutativeCompoundNames", channel.RelatedReferencesString);
+                                            row.Add("Polarity", target.Transition.Polarity.ToString());
+                                            row.Add("MS2Type", target.MS2FormulaType.ToString());
+                                            row.Add("Q1", target.Transition.Q1.ToString());
+                                            row.Add("Q1(actual)", trc[i].Transition.Q1.ToString());
+                                            row.Add("Q3", target.Transition.Q3.ToString());
+                                            row.Add("Q3(actual)", trc[i].Transition.Q3.ToString());
+                                            if (target.Transition.CE < 0) row.Add("CE", "n.a."); else row.Add("CE", target.Transition.CE.ToString());
+                                            if (trc[i].Transition.CE < 0) row.Add("CE(actual)", "n.a."); else row.Add("CE(actual)", trc[i].Transition.CE.ToString());
+                                            row.Add("Integration_StartTime", target.IntegrationTimeWindow.start.ToString());
                                             var ist = Points.Lerp(target.IntegrationTimeWindow.start, df.RetentionTimeAnchorPoints_Inverted, true);
-                                            dictionary2.Add("Integration_StartTime(actual)", ist.ToString());
-                                            dictionary2.Add("Integration_EndTime", target.IntegrationTimeWindow.end.ToString());
+                                            row.Add("Integration_StartTime(actual)", ist.ToString());
+                                            row.Add("Integration_EndTime", target.IntegrationTimeWindow.end.ToString());
                                             var iet = Points.Lerp(target.IntegrationTimeWindow.end, df.RetentionTimeAnchorPoints_Inverted, true);
-                                            dictionary2.Add("Integration_EndTime(actual)", iet.ToString());
-                                            dictionary2.Add("Chromatogram_StartTime", trc[i].StartTime.ToString());
-                                            dictionary2.Add("Chromatogram_EndTime", trc[i].EndTime.ToString());
+                                            row.Add("Integration_EndTime(actual)", iet.ToString());
+                                            row.Add("Chromatogram_StartTime", trc[i].StartTime.ToString());
+                                            row.Add("Chromatogram_EndTime", trc[i].EndTime.ToString());
 
 
                                             // Areas are read only when the target has a non-empty
@@ -1156,58 +1156,58 @@ namespace Traces
                                             {
                                                 if (target.AreasOfRegionOfInterests[channel][df][i].BaselineCorrectedArea >= 0)
                                                 {
-                                                    dictionary2.Add("Area", target.AreasOfRegionOfInterests[channel][df][i].BaselineCorrectedArea.ToString());
+                                                    row.Add("Area", target.AreasOfRegionOfInterests[channel][df][i].BaselineCorrectedArea.ToString());
                                                 }
                                                 else
                                                 {
-                                                    dictionary2.Add("Area", "n.a.");
+                                                    row.Add("Area", "n.a.");
                                                 }
                                                 if (target.AreasOfRegionOfInterests[channel][df][i].Height >= 0)
                                                 {
-                                                    dictionary2.Add("Height", target.AreasOfRegionOfInterests[channel][df][i].Height.ToString());
+                                                    row.Add("Height", target.AreasOfRegionOfInterests[channel][df][i].Height.ToString());
                                                 }
                                                 else
                                                 {
-                                                    dictionary2.Add("Height", "n.a.");
+                                                    row.Add("Height", "n.a.");
                                                 }
                                                 if (target.NormalizedByTarget != null)
                                                 {
                                                     if (target.AreasOfRegionOfInterests[channel][df][i].NormalizedBaselineCorrectedArea >= 0)
                                                     {
-                                                        dictionary2.Add("Normalized_Area", target.AreasOfRegionOfInterests[channel][df][i].NormalizedBaselineCorrectedArea.ToString());
+                                                        row.Add("Normalized_Area", target.AreasOfRegionOfInterests[channel][df][i].NormalizedBaselineCorrectedArea.ToString());
                                                     }
                                                     else
                                                     {
-                                                        dictionary2.Add("Normalized_Area", "n.a.");
+                                                        row.Add("Normalized_Area", "n.a.");
                                                     }
                                                 }
                                                 else
                                                 {
-                                                    dictionary2.Add("Normalized_Area", "n.a.");
+                                                    row.Add("Normalized_Area", "n.a.");
                                                 }
-                                                dictionary2.Add("Sample_TotalArea", "n.a.");
+                                                row.Add("Sample_TotalArea", "n.a.");
                                                 if (target.AreasOfRegionOfInterests[channel][df][i].Area >= 0)
                                                 {
-                                                    dictionary2.Add("Fraction(ppm)", ("n.a."));
+                                                    row.Add("Fraction(ppm)", ("n.a."));
                                                 }
                                                 else
                                                 {
-                                                    dictionary2.Add("Fraction(ppm)", "n.a.");
+                                                    row.Add("Fraction(ppm)", "n.a.");
                                                 }
                                             }
                                             else
                                             {
-                                                dictionary2.Add("Area", "n.a.");
-                                                dictionary2.Add("Height", "n.a.");
-                                                dictionary2.Add("Normalized_Area", "n.a.");
-                                                dictionary2.Add("Sample_TotalArea", "n.a.");
-                                                dictionary2.Add("Fraction(ppm)", "n.a.");
+                                                row.Add("Area", "n.a.");
+                                                row.Add("Height", "n.a.");
+                                                row.Add("Normalized_Area", "n.a.");
+                                                row.Add("Sample_TotalArea", "n.a.");
+                                                row.Add("Fraction(ppm)", "n.a.");
                                             }
-                                            dictionary2.Add("Chromatogram_TotalArea", trc[i].TotalArea.ToString());
-                                            dictionary2.Add("Chromatograms_TotalArea", TotalAreas[df].ToString());
-                                            dictionary2.Add("Chromatogram_MaxIntensity", trc[i].Intensity.Max().ToString());
-                                            dictionary2.Add("Variant", i.ToString());
-                                            list.Add(dictionary2);
+                                            row.Add("Chromatogram_TotalArea", trc[i].TotalArea.ToString());
+                                            row.Add("Chromatograms_TotalArea", totalAreas[df].ToString());
+                                            row.Add("Chromatogram_MaxIntensity", trc[i].Intensity.Max().ToString());
+                                            row.Add("Variant", i.ToString());
+                                            list.Add(row);
                                         }
                                     }
                                 }
@@ -1367,25 +1367,25 @@ namespace Traces
             outputs = outputs.OrderBy(item => item.Transition.Polarity).ThenBy(item => item.IntegrationTimeWindow.start).ThenBy(item => item.IntegrationTimeWindow.end).ToList();
             foreach (var mrm in outputs)
             {
-                Dictionary<string, string> dict2 = new Dictionary<string, string>();
-                dict2.Add("Name", mrm.CompoundName);
+                Dictionary<string, string> row = new Dictionary<string, string>();
+                row.Add("Name", mrm.CompoundName);
                 // Negative polarity is written as 1 and anything else as 0. The CE sign is flipped
                 // for non-negative polarity, and a stored CE of exactly -1 is written as 0
                 // regardless.
-                if (mrm.TransitionPolarity == "Negative") { dict2.Add("Polarity", "1"); }
-                else { dict2.Add("Polarity", "0"); }
-                dict2.Add("m/z(1)", mrm.Transition.Q1.ToString());
-                dict2.Add("m/z(2)", mrm.Transition.Q3.ToString());
-                if (mrm.TransitionPolarity == "Negative") { dict2.Add("Target Collision Energy", mrm.Transition.CE.ToString()); }
-                else { dict2.Add("Target Collision Energy", (mrm.Transition.CE * (-1)).ToString()); }
-                if (mrm.Transition.CE == -1) { dict2["Target Collision Energy"] = "0"; }
-                dict2.Add("Start Time", mrm.IntegrationTimeWindow.start.ToString());
-                dict2.Add("End Time", mrm.IntegrationTimeWindow.end.ToString());
-                dict2.Add("Ret. Time", mrm.IntegrationTimeWindow.center.ToString());
-                dict2.Add("Target Pause Time", "1");
-                dict2.Add("Target Dwell Time", "1");
-                dict2.Add("Type", "3");
-                dict2.Add("Acquisition Mode", "15");
+                if (mrm.TransitionPolarity == "Negative") { row.Add("Polarity", "1"); }
+                else { row.Add("Polarity", "0"); }
+                row.Add("m/z(1)", mrm.Transition.Q1.ToString());
+                row.Add("m/z(2)", mrm.Transition.Q3.ToString());
+                if (mrm.TransitionPolarity == "Negative") { row.Add("Target Collision Energy", mrm.Transition.CE.ToString()); }
+                else { row.Add("Target Collision Energy", (mrm.Transition.CE * (-1)).ToString()); }
+                if (mrm.Transition.CE == -1) { row["Target Collision Energy"] = "0"; }
+                row.Add("Start Time", mrm.IntegrationTimeWindow.start.ToString());
+                row.Add("End Time", mrm.IntegrationTimeWindow.end.ToString());
+                row.Add("Ret. Time", mrm.IntegrationTimeWindow.center.ToString());
+                row.Add("Target Pause Time", "1");
+                row.Add("Target Dwell Time", "1");
+                row.Add("Type", "3");
+                row.Add("Acquisition Mode", "15");
 
                 // A new event starts when polarity or window changes, or after 32 rows in one
                 // event (accModeNum 0 to 31). Example: 40 rows sharing one window become events of
@@ -1405,8 +1405,8 @@ namespace Traces
                 currentStart = mrm.IntegrationTimeWindow.start;
                 currentEnd = mrm.IntegrationTimeWindow.end;
 
-                dict2.Add("Event", eventNum.ToString());
-                list.Add(dict2);
+                row.Add("Event", eventNum.ToString());
+                list.Add(row);
             }
             #endregion
 
@@ -1514,25 +1514,25 @@ namespace Traces
             for (int i = 0; i < collections.Count; i++)
             {
                 IntegrationTarget mrm = collections[i];
-                Dictionary<string, string> dict2 = new Dictionary<string, string>();
-                dict2.Add("Name", mrm.CompoundName);
-                if (mrm.TransitionPolarity == "Negative") { dict2.Add("Polarity", "1"); }
-                else { dict2.Add("Polarity", "0"); }
-                dict2.Add("m/z(1)", mrm.Transition.Q1.ToString());
-                dict2.Add("m/z(2)", mrm.Transition.Q3.ToString());
-                if (mrm.TransitionPolarity == "Negative") { dict2.Add("Target Collision Energy", mrm.Transition.CE.ToString()); }
-                else { dict2.Add("Target Collision Energy", (mrm.Transition.CE * (-1)).ToString()); }
-                if (mrm.Transition.CE == -1) { dict2["Target Collision Energy"] = "0"; }
-                dict2.Add("Start Time", mrm.IntegrationTimeWindow.start.ToString());
-                dict2.Add("End Time", mrm.IntegrationTimeWindow.end.ToString());
-                dict2.Add("Ret. Time", mrm.IntegrationTimeWindow.center.ToString());
-                dict2.Add("Target Pause Time", "1");
-                dict2.Add("Target Dwell Time", "1");
-                dict2.Add("Type", "3");
-                dict2.Add("Acquisition Mode", "15");
+                Dictionary<string, string> row = new Dictionary<string, string>();
+                row.Add("Name", mrm.CompoundName);
+                if (mrm.TransitionPolarity == "Negative") { row.Add("Polarity", "1"); }
+                else { row.Add("Polarity", "0"); }
+                row.Add("m/z(1)", mrm.Transition.Q1.ToString());
+                row.Add("m/z(2)", mrm.Transition.Q3.ToString());
+                if (mrm.TransitionPolarity == "Negative") { row.Add("Target Collision Energy", mrm.Transition.CE.ToString()); }
+                else { row.Add("Target Collision Energy", (mrm.Transition.CE * (-1)).ToString()); }
+                if (mrm.Transition.CE == -1) { row["Target Collision Energy"] = "0"; }
+                row.Add("Start Time", mrm.IntegrationTimeWindow.start.ToString());
+                row.Add("End Time", mrm.IntegrationTimeWindow.end.ToString());
+                row.Add("Ret. Time", mrm.IntegrationTimeWindow.center.ToString());
+                row.Add("Target Pause Time", "1");
+                row.Add("Target Dwell Time", "1");
+                row.Add("Type", "3");
+                row.Add("Acquisition Mode", "15");
                 // Every row gets its own event number, starting at 1.
-                dict2.Add("Event", (i + 1).ToString());
-                list.Add(dict2);
+                row.Add("Event", (i + 1).ToString());
+                list.Add(row);
             }
 
             header.SetData(list);
@@ -1555,10 +1555,10 @@ namespace Traces
                 foreach (var d in this.dataFiles)
                 {
                     //ターゲットRTを修正前のRTから修正後のRTまでもどしてくる。そのあとでanchorpointごとにピークを取り直す。
-                    TimeWindow dict = new TimeWindow();
-                    dict.start = Points.Lerp(t.IntegrationTimeWindow.start, d.RetentionTimeAnchorPoints_Inverted, true);
-                    dict.end = Points.Lerp(t.IntegrationTimeWindow.end, d.RetentionTimeAnchorPoints_Inverted, true);
-                    completeDict[d] = dict;
+                    TimeWindow window = new TimeWindow();
+                    window.start = Points.Lerp(t.IntegrationTimeWindow.start, d.RetentionTimeAnchorPoints_Inverted, true);
+                    window.end = Points.Lerp(t.IntegrationTimeWindow.end, d.RetentionTimeAnchorPoints_Inverted, true);
+                    completeDict[d] = window;
                 }
                 timeWindows[t] = completeDict;
             }
@@ -1622,9 +1622,9 @@ namespace Traces
                 var newEnds = new List<double>();
                 foreach (var df in dataFiles)
                 {
-                    var dict = newTwDict[df];
-                    newStarts.Add(Points.Lerp(dict.start, df.RetentionTimeAnchorPoints, true));
-                    newEnds.Add(Points.Lerp(dict.end, df.RetentionTimeAnchorPoints, true));
+                    var window = newTwDict[df];
+                    newStarts.Add(Points.Lerp(window.start, df.RetentionTimeAnchorPoints, true));
+                    newEnds.Add(Points.Lerp(window.end, df.RetentionTimeAnchorPoints, true));
                 }
                 var starts = newStarts.Average();
                 var ends = newEnds.Average();

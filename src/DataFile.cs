@@ -225,7 +225,7 @@ namespace Traces
         /// </summary>
         public double GetTotalSignal()
         {
-            double SUM = 0;
+            double sum = 0;
             if(Channels?.Count > 0)
             {
                 foreach (var item in Channels)
@@ -233,12 +233,12 @@ namespace Traces
                     if (item.TargetTraces?.Count > 0)
                     {
                         var traces = item.TargetTraces[this];
-                        SUM += traces?.Select(singleTrace => singleTrace.TotalArea).Sum() ?? 0;
+                        sum += traces?.Select(singleTrace => singleTrace.TotalArea).Sum() ?? 0;
                     }
                 }
             }
 
-            return SUM;
+            return sum;
         }
 
         /// <summary>
