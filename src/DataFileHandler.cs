@@ -210,7 +210,7 @@ namespace Traces
                 // from the same trace list.
                 var headerbuf = new byte[sizeof(int) * transitions.Length];
 
-                await ReadFileStreamAndAppendHashAsync(fileStream, headerbuf);
+                await ReadFileStreamAsync(fileStream, headerbuf);
 
                 var dataNumber = new List<int>();
 
@@ -238,7 +238,7 @@ namespace Traces
                 EnsureAvailable(fileStream, totalBytes);
                 var bufOfAllChrom = new byte[totalBytes];
 
-                await ReadFileStreamAndAppendHashAsync(fileStream, bufOfAllChrom);
+                await ReadFileStreamAsync(fileStream, bufOfAllChrom);
 
                 for (int n = 0; n < transitions.Length; n++)
                 {
@@ -290,9 +290,9 @@ namespace Traces
                 {
                     var polarity = (Polarity)fileStream.ReadByte();
 
-                    await ReadFileStreamAndAppendHashAsync(fileStream, q1);
-                    await ReadFileStreamAndAppendHashAsync(fileStream, q3);
-                    await ReadFileStreamAndAppendHashAsync(fileStream, ce);
+                    await ReadFileStreamAsync(fileStream, q1);
+                    await ReadFileStreamAsync(fileStream, q3);
+                    await ReadFileStreamAsync(fileStream, ce);
 
                     double dq1 = BitConverter.ToDouble(q1, 0);
                     double dq3 = BitConverter.ToDouble(q3, 0);
@@ -326,7 +326,7 @@ namespace Traces
                 // following border check fails.
                 while (bytesread < sizeOfSection)
                 {
-                    await ReadFileStreamAndAppendHashAsync(fileStream, intBuf);
+                    await ReadFileStreamAsync(fileStream, intBuf);
                     bytesread += intBuf.Length;
 
                     var length = BitConverter.ToInt32(intBuf, 0);
@@ -335,17 +335,17 @@ namespace Traces
                     EnsureAvailable(fileStream, length);
                     var bufkey = new byte[length];
 
-                    await ReadFileStreamAndAppendHashAsync(fileStream, bufkey);
+                    await ReadFileStreamAsync(fileStream, bufkey);
                     bytesread += bufkey.Length;
                     var key = Encoding.UTF8.GetString(bufkey);
 
-                    await ReadFileStreamAndAppendHashAsync(fileStream, intBuf);
+                    await ReadFileStreamAsync(fileStream, intBuf);
                     bytesread += intBuf.Length;
                     length = BitConverter.ToInt32(intBuf, 0);
                     EnsureAvailable(fileStream, length);
                     var bufvalue = new byte[length];
 
-                    await ReadFileStreamAndAppendHashAsync(fileStream, bufvalue);
+                    await ReadFileStreamAsync(fileStream, bufvalue);
                     bytesread += bufvalue.Length;
                     var value = Encoding.UTF8.GetString(bufvalue);
 
@@ -372,24 +372,24 @@ namespace Traces
 
                 while (bytesread < sizeOfSection)
                 {
-                    await ReadFileStreamAndAppendHashAsync(fileStream, intBuf);
+                    await ReadFileStreamAsync(fileStream, intBuf);
                     bytesread += intBuf.Length;
 
                     var length = BitConverter.ToInt32(intBuf, 0);
                     EnsureAvailable(fileStream, length);
                     var bufkey = new byte[length];
 
-                    await ReadFileStreamAndAppendHashAsync(fileStream, bufkey);
+                    await ReadFileStreamAsync(fileStream, bufkey);
                     bytesread += bufkey.Length;
                     var key = Encoding.UTF8.GetString(bufkey);
 
-                    await ReadFileStreamAndAppendHashAsync(fileStream, intBuf);
+                    await ReadFileStreamAsync(fileStream, intBuf);
                     bytesread += intBuf.Length;
                     length = BitConverter.ToInt32(intBuf, 0);
                     EnsureAvailable(fileStream, length);
                     var bufvalue = new byte[length];
 
-                    await ReadFileStreamAndAppendHashAsync(fileStream, bufvalue);
+                    await ReadFileStreamAsync(fileStream, bufvalue);
                     bytesread += bufvalue.Length;
                     var value = Encoding.UTF8.GetString(bufvalue);
 
@@ -414,12 +414,12 @@ namespace Traces
 
                 for (int i = 0; i < numberOfSections; i++)
                 {
-                    await ReadFileStreamAndAppendHashAsync(fileStream, sectionDescriptionbuf);
+                    await ReadFileStreamAsync(fileStream, sectionDescriptionbuf);
                     var bufLength = BitConverter.ToInt32(sectionDescriptionbuf, 0);
                     EnsureAvailable(fileStream, bufLength);
                     var bufString = new byte[bufLength];
 
-                    await ReadFileStreamAndAppendHashAsync(fileStream, bufString);
+                    await ReadFileStreamAsync(fileStream, bufString);
                     descriptions[i] = Encoding.UTF8.GetString(bufString);
                 }
                 return descriptions;
@@ -442,7 +442,7 @@ namespace Traces
                 var locations = new long[numberOfSections];
                 var locationbuf = new byte[sizeof(long) * numberOfSections];
 
-                await ReadFileStreamAndAppendHashAsync(fileStream, locationbuf);
+                await ReadFileStreamAsync(fileStream, locationbuf);
                 for (int i = 0; i < locations.Count(); i++)
                 {
                     locations[i] = BitConverter.ToInt64(locationbuf, i * 8);
@@ -461,7 +461,7 @@ namespace Traces
             try
             {
                 var intbuffer = new byte[sizeof(int)];
-                await ReadFileStreamAndAppendHashAsync(fileStream, intbuffer);
+                await ReadFileStreamAsync(fileStream, intbuffer);
                 return BitConverter.ToInt32(intbuffer, 0);
             }
             catch (Exception)
@@ -475,7 +475,7 @@ namespace Traces
             try
             {
                 var buffer = new byte[4];
-                await ReadFileStreamAndAppendHashAsync(fileStream, buffer);
+                await ReadFileStreamAsync(fileStream, buffer);
                 // The version is compared as raw bytes, not as a number.
                 if (buffer.SequenceEqual(new DataFileInfo().Version) == true) return true;
                 return false;
@@ -493,7 +493,7 @@ namespace Traces
                 // The identifier is always 8 bytes. The writer's 16-byte header prefix assumes
                 // this plus 4 version bytes and a 4-byte section count.
                 var buffer = new byte[8];
-                await ReadFileStreamAndAppendHashAsync(fileStream, buffer);
+                await ReadFileStreamAsync(fileStream, buffer);
                 if (Encoding.UTF8.GetString(buffer).Equals(new DataFileInfo().IdentifierString, StringComparison.Ordinal) == true) return true;
                 return false;
             }
@@ -510,7 +510,7 @@ namespace Traces
             if (count < 0 || count > fileStream.Length - fileStream.Position) throw new ArgumentException("Error: File Broken", "Length");
         }
 
-        private static async Task<bool> ReadFileStreamAndAppendHashAsync(Stream fileStream, byte[] buf)
+        private static async Task<bool> ReadFileStreamAsync(Stream fileStream, byte[] buf)
         {
             try
             {
@@ -674,9 +674,9 @@ namespace Traces
                 //list of all times followed by all intesities
                 foreach (var chromatogram in dataFile.Traces)
                 {
-                    foreach (var micros in chromatogram.Time)
+                    foreach (var time in chromatogram.Time)
                     {
-                        buffer.AddRange(BitConverter.GetBytes(micros));
+                        buffer.AddRange(BitConverter.GetBytes(time));
                     }
                     foreach (var intensity in chromatogram.Intensity)
                     {

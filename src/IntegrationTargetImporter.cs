@@ -92,7 +92,7 @@ namespace Traces
             var header = new Dictionary<string, int>();
             var separator = new char[] { '\t' };
 
-            string[] requiredHeaders1 = new string[]{
+            string[] requiredHeadersWithFormula = new string[]{
                 "Q1",
                 "Q3",
                 "CE",
@@ -105,7 +105,7 @@ namespace Traces
                 "IntegrationEndTime",
             };
 
-            string[] requiredHeaders2 = new string[]{
+            string[] requiredHeadersWithoutFormula = new string[]{
                 "Q1",
                 "Q3",
                 "CE",
@@ -119,13 +119,13 @@ namespace Traces
             switch(targettype)
             {
                 case IntegrationTargetType.Reference:
-                    requiredHeaders = requiredHeaders1;
+                    requiredHeaders = requiredHeadersWithFormula;
                     break;
                 case IntegrationTargetType.Target:
-                    requiredHeaders = requiredHeaders2;
+                    requiredHeaders = requiredHeadersWithoutFormula;
                     break;
                 default:
-                    requiredHeaders = requiredHeaders1;
+                    requiredHeaders = requiredHeadersWithFormula;
                     break;
             }
 
@@ -184,7 +184,7 @@ namespace Traces
             var datafileid = string.Empty;
 
             double originalTime = -1;
-            double transitionformedTime = -1;
+            double transformedTime = -1;
             double q1 = -1;
             double q3 = -1;
             double ce = -1;
@@ -308,9 +308,9 @@ namespace Traces
                     }
                     else if (item.Key == "TransformedTime")
                     {
-                        if (!double.TryParse(items[item.Value], out transitionformedTime))
+                        if (!double.TryParse(items[item.Value], out transformedTime))
                         {
-                            transitionformedTime = -1;
+                            transformedTime = -1;
                         }
                     }
                 }

@@ -165,7 +165,7 @@ namespace Traces
             var datafileid = string.Empty;
 
             double originalTime = -1;
-            double transitionformedTime = -1;
+            double transformedTime = -1;
             double q1 = -1;
             double q3 = -1;
             double ce = -1;
@@ -250,7 +250,7 @@ namespace Traces
                     }
                     else if (item.Key == "TransformedTime")
                     {
-                        if (!double.TryParse(items[item.Value], out transitionformedTime))
+                        if (!double.TryParse(items[item.Value], out transformedTime))
                         {
                             return null;
                         }
@@ -272,8 +272,8 @@ namespace Traces
                 
                 // The channel has no analyzer or tolerance, and its owner is resolved later by
                 // ResolveOwners from the data-file ID.
-                IntegrationTarget trace = new IntegrationTarget(name, transition, startTime, endTime, IntegrationTargetType.Channel, null, null);
-                RetentionTimeAnchorPoint anchorPoint = new RetentionTimeAnchorPoint(datafileid, null, trace, originalTime, transitionformedTime);
+                IntegrationTarget channel = new IntegrationTarget(name, transition, startTime, endTime, IntegrationTargetType.Channel, null, null);
+                RetentionTimeAnchorPoint anchorPoint = new RetentionTimeAnchorPoint(datafileid, null, channel, originalTime, transformedTime);
                 
                 return anchorPoint;
             }

@@ -70,7 +70,7 @@ namespace Traces.MU {
 
                 // Skips forward to the next recognised section header; index then points at the
                 // line after that header.
-                HeaderType headerType = SeekNestSection(lines, ref index);
+                HeaderType headerType = SeekNextSection(lines, ref index);
                 switch (headerType) {
                     case HeaderType.Information:
                         ReadInformationSectionContents(lines, ref index, cToken);
@@ -136,12 +136,12 @@ namespace Traces.MU {
         }
 
         /// <summary>
-        /// Seeks the nest section.
+        /// Seeks the next section.
         /// </summary>
         /// <param name="lines">The lines.</param>
         /// <param name="index">The index.</param>
         /// <returns></returns>
-        private HeaderType SeekNestSection(IList<string> lines, ref int index) {
+        private HeaderType SeekNextSection(IList<string> lines, ref int index) {
             HeaderType headerType = HeaderType.NotDefined;
 
             while (index < lines.Count) {

@@ -224,21 +224,21 @@ namespace ShimadzuDataConverter
                         }
 
 
-                        Transition tmp = new Transition(q1, q3, polarity);
+                        Transition transition = new Transition(q1, q3, polarity);
                         double collisionEnergy;
 
                         // Without a schedule, when the event is not an integer, or when the schedule
                         // has no CE for it (-1), CE stays at whatever Transition sets by default.
-                        if ((mrmSchedule != null) && (int.TryParse(sEvent, out int segval)))
+                        if ((mrmSchedule != null) && (int.TryParse(sEvent, out int eventNumber)))
                         {
                             // The schedule is looked up with decimal Q1 and Q3 parsed from the
                             // text, not the double values, so that rounding in double does not
                             // affect the match.
-                            collisionEnergy = mrmSchedule.CollisionEnergyFromEvent(segval, decimal.Parse(q1String, CultureInfo.InvariantCulture), decimal.Parse(q3String, CultureInfo.InvariantCulture), polarity);
-                            if (collisionEnergy >= 0) tmp.CE = collisionEnergy;
+                            collisionEnergy = mrmSchedule.CollisionEnergyFromEvent(eventNumber, decimal.Parse(q1String, CultureInfo.InvariantCulture), decimal.Parse(q3String, CultureInfo.InvariantCulture), polarity);
+                            if (collisionEnergy >= 0) transition.CE = collisionEnergy;
                         }
 
-                        return tmp;
+                        return transition;
                     }
                 }
             }
@@ -296,9 +296,9 @@ namespace ShimadzuDataConverter
                 line = lines[index++];
                 if (line != null)
                 {
-                    string[] theArray = line.Split(tab);
-                    time[i] = double.Parse(theArray[0], CultureInfo.InvariantCulture);
-                    intensity[i] = double.Parse(theArray[1], CultureInfo.InvariantCulture);
+                    string[] columns = line.Split(tab);
+                    time[i] = double.Parse(columns[0], CultureInfo.InvariantCulture);
+                    intensity[i] = double.Parse(columns[1], CultureInfo.InvariantCulture);
                    
                 }
             }
