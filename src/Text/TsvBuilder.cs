@@ -29,28 +29,28 @@ namespace Traces.Text
                 if (header == null || data == null) return null;
 
                 StringBuilder sb = new StringBuilder();
-                bool flag = false;
+                bool headerStarted = false;
                 foreach(var item in header)
                 {
-                    if(flag) sb.Append("\t");
+                    if(headerStarted) sb.Append("\t");
                     sb.Append( item.Value);
-                    flag = true;
+                    headerStarted = true;
                 }
                 sb.Append("\n");
 
                 foreach(var content in data)
                 {
-                    bool flag2 = false;
+                    bool rowStarted = false;
                     foreach(var item in header)
                     {
-                        if (flag2) sb.Append("\t");
+                        if (rowStarted) sb.Append("\t");
                         // A key missing from a row writes an empty cell, so the columns stay in
                         // place.
                         if (content.ContainsKey(item.Key))
                         {
                             sb.Append(content[item.Key]);
                         }
-                        flag2 = true;
+                        rowStarted = true;
                     }
                     sb.Append("\n");
                 }

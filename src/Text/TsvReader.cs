@@ -34,7 +34,7 @@ namespace Traces.Text
             var headerResult = content[0].Keys.ToList();
             var itemResult = content.Select(x => x.Values.ToList()).ToList();
 
-            List<List<string>> headerResult2 = new List<List<string>>();
+            List<List<string>> columns = new List<List<string>>();
 
             foreach (var header in headerResult)
             {
@@ -43,10 +43,10 @@ namespace Traces.Text
                 {
                     v.Add(c[header]);
                 }
-                headerResult2.Add(v);
+                columns.Add(v);
             }
 
-            return new Tuple<List<string>,List<List<string>>,List<List<string>>>(headerResult,itemResult,headerResult2);
+            return new Tuple<List<string>,List<List<string>>,List<List<string>>>(headerResult,itemResult,columns);
         }
 
         /// <summary>
@@ -138,9 +138,9 @@ namespace Traces.Text
 
         private bool CheckHeader(string header)
         {
-            var aaa = header.Split(new char[] { '\t' });
-            var bbb = header.Split(new char[] { '\t' }, StringSplitOptions.RemoveEmptyEntries);
-            if (aaa.Length != bbb.Length) return false;
+            var cells = header.Split(new char[] { '\t' });
+            var nonEmptyCells = header.Split(new char[] { '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            if (cells.Length != nonEmptyCells.Length) return false;
             return true;
         }
     }

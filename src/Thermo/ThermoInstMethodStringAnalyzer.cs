@@ -58,8 +58,8 @@ namespace Traces.Thermo
                         // missing, FindIndex returns -1, so the index becomes 0 and line[0] is
                         // parsed instead; that fails, and the offset goes back to -1 (unset).
                         var offsetIndex = line.FindIndex(item => item == "Offset") + 1;
-                        var ok3 = double.TryParse(line[offsetIndex].Replace(",", ""), out skimmerOffset);
-                        if (!ok3) skimmerOffset = -1;
+                        var offsetParsed = double.TryParse(line[offsetIndex].Replace(",", ""), out skimmerOffset);
+                        if (!offsetParsed) skimmerOffset = -1;
 
                         if (line[1] == "+") polarity = Polarity.Positive;
                         else if (line[1] == "-") polarity = Polarity.Negative;
@@ -95,8 +95,8 @@ namespace Traces.Thermo
                         if (ok)
                         {
                             // The tube lens value is optional and stays -1 when it does not parse.
-                            var tmpok = line.Count > 7 && double.TryParse(line[7], out TL);
-                            if (!tmpok) TL = -1;
+                            var tubeLensParsed = line.Count > 7 && double.TryParse(line[7], out TL);
+                            if (!tubeLensParsed) TL = -1;
                             // Consecutive lines with the same Q1 share one event number; a change
                             // in Q1 moves on to the next number.
                             if (Q1mz != PreviousQ1mz) CurrentScanEventIndexNumber += 1;

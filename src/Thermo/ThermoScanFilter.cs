@@ -149,8 +149,8 @@ namespace Traces.Thermo
                 if (item.Length > 4 && item.Substring(0, 3) == "sid")
                 {
                     sourceCID = true;
-                    var ok4 = double.TryParse(item.Substring(4,item.Length - 4), out dbresult);
-                    if (ok4) { sourceCIDValue = dbresult; }
+                    var cidParsed = double.TryParse(item.Substring(4,item.Length - 4), out dbresult);
+                    if (cidParsed) { sourceCIDValue = dbresult; }
                 }
             }
 

@@ -300,12 +300,12 @@ namespace Traces.Utility
         public static List<double> CosineSimilarities(List<double> template, List<List<double>> inputs)
         {
             if (template == null || template.Count() == 0 || inputs == null || inputs.Count() == 0) return null;
-            var ar1 = new List<double>();
+            var similarities = new List<double>();
             foreach (var item in inputs)
             {
                 if (item == null)
                 {
-                    ar1.Add(0);
+                    similarities.Add(0);
                     continue;
                 }
                 int length = item.Count() < template.Count() ? item.Count() : template.Count();
@@ -315,24 +315,24 @@ namespace Traces.Utility
                 {
                     mul += item[i] * template[i];
                 }
-                double lengthTemp = Math.Sqrt(template.Take(length).Select(x => x * x).Sum());
-                double length2 = Math.Sqrt(item.Take(length).Select(x => x * x).Sum());
-                double cosineSimilarity = mul / (lengthTemp * length2);
-                ar1.Add(cosineSimilarity);
+                double templateNorm = Math.Sqrt(template.Take(length).Select(x => x * x).Sum());
+                double inputNorm = Math.Sqrt(item.Take(length).Select(x => x * x).Sum());
+                double cosineSimilarity = mul / (templateNorm * inputNorm);
+                similarities.Add(cosineSimilarity);
             }
-            return ar1;
+            return similarities;
         }
 
         public static List<double> TextSimilarities(List<double> template, List<List<double>> inputs)
         {
             if (template == null || template.Count() == 0 || inputs == null || inputs.Count() == 0) return null;
-            var ar1 = new List<double>();
+            var similarities = new List<double>();
             var max1 = template.Max();
             foreach (var item in inputs)
             {
                 if (item == null)
                 {
-                    ar1.Add(0);
+                    similarities.Add(0);
                     continue;
                 }
                 
@@ -345,13 +345,13 @@ namespace Traces.Utility
                 {
                     mul += item[i] * template[i];
                 }
-                double lengthTemp = Math.Sqrt(template.Take(length).Select(x => x * x).Sum());
-                double length2 = Math.Sqrt(item.Take(length).Select(x => x * x).Sum());
-                double cosineSimilarity = mul / (lengthTemp * length2);
+                double templateNorm = Math.Sqrt(template.Take(length).Select(x => x * x).Sum());
+                double inputNorm = Math.Sqrt(item.Take(length).Select(x => x * x).Sum());
+                double cosineSimilarity = mul / (templateNorm * inputNorm);
                 // Squaring drops the sign. A cosine of 0.707 scores 0.5.
-                ar1.Add(cosineSimilarity * cosineSimilarity);
+                similarities.Add(cosineSimilarity * cosineSimilarity);
             }
-            return ar1;
+            return similarities;
         }
     }
 }

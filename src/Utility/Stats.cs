@@ -17,11 +17,11 @@ namespace Traces.Utility
             if (values.Count() == 0) return 0;
             var sum = values.Sum();
             var mean = values.Average();
-            var var = values.Aggregate(0.0, (x, next) =>
+            var sumOfSquares = values.Aggregate(0.0, (x, next) =>
             {
                  x += (mean - next)*(mean - next); return x;
             });
-            var stdev = Math.Sqrt(var / values.Count());
+            var stdev = Math.Sqrt(sumOfSquares / values.Count());
             return stdev;
         }
     }
