@@ -716,7 +716,7 @@ namespace Traces
                     foreach (var lib in _targets.AsParallel())
                     {
                         lib.PropertyChanged += Target_PropertyChanged;
-                        lib.IntegrationTimeWindow.PropertyChanged += Target_IntegrationTimeWindow_PropertyChanged; ;
+                        lib.IntegrationTimeWindow.PropertyChanged += Target_IntegrationTimeWindow_PropertyChanged;
                     }
                 });
                 // A new set replaces the old one, so a caller holding the previous set does not
@@ -880,9 +880,8 @@ namespace Traces
                     channels[i].AddDeisotopedByTarget(channels[j], strategy, tolerance_Q1: channels[i].Tolerance.Q1, tolerance_Q3: channels[i].Tolerance.Q3);
                 }
             }
-            StringBuilder sb = new StringBuilder();
             UpdateGroupedAreas();
-            return sb.ToString();
+            return string.Empty;
         }
 
         //For original Q1/Q3 data, selected DeisotopedBy subtraction

@@ -129,7 +129,7 @@ namespace Traces
                 var hash = md5.ComputeHash(buf);
                 // Lowercase hex without dashes, matching how the writer formats the checksum, so
                 // an ordinal comparison works.
-                var md5Result = BitConverter.ToString(hash).Replace("-", "").ToLower(); ;
+                var md5Result = BitConverter.ToString(hash).Replace("-", "").ToLower();
 
                 if (checksum.Equals(md5Result, StringComparison.Ordinal) == false) throw new ArgumentException("Error: File Broken", "Checksum Wrong");
                 // The checksum doubles as the file's GUID, so identical content always gives the
@@ -706,9 +706,9 @@ namespace Traces
                     // The polarity is stored as one byte, so values above 255 would not survive a
                     // round trip.
                     buffer.Add((byte)transition.Polarity);
-                    buffer.AddRange(BitConverter.GetBytes((double)transition.Q1));
-                    buffer.AddRange(BitConverter.GetBytes((double)transition.Q3));
-                    buffer.AddRange(BitConverter.GetBytes((double)transition.CE));
+                    buffer.AddRange(BitConverter.GetBytes(transition.Q1));
+                    buffer.AddRange(BitConverter.GetBytes(transition.Q3));
+                    buffer.AddRange(BitConverter.GetBytes(transition.CE));
                 }
             }
             catch (Exception)

@@ -456,7 +456,6 @@ namespace Traces
             var peaks = FindIndexOfPeaks(time, intensity, center, width, scanwindow, heightratio);
             if (peaks.Count() == 0) return -1;
             var highestPeak = peaks.OrderByDescending(item => intensity[item]).First();
-            var height = intensity[highestPeak];
 
             return highestPeak;
 
@@ -929,14 +928,9 @@ namespace Traces
                 var slicedInt = Intensity.Skip(indexOfStart).Take(indexOfEnd - indexOfStart + 1).ToList();
                 var slicedTime = Time.Skip(indexOfStart).Take(indexOfEnd - indexOfStart + 1).ToList();
                 var startTime = slicedTime.ToList()[0];
-                var endTime = slicedTime.Take(indexOfEnd - indexOfStart + 1).ToList().Last();
 
                 if (slicedInt != null && slicedInt.Count() > 0)
                 {
-                    var sliceMinInten = Intensity.Min();
-                    var sliceMaxInten = Intensity.Max();
-                    var traceMin = slicedInt.Min();
-                    var traceMax = slicedInt.Max();
                     range.min = slicedInt.Min();
                     range.max = slicedInt.Max();
 
@@ -956,14 +950,9 @@ namespace Traces
             var slicedInt = OriginalIntensity.Skip(indexOfStart).Take(indexOfEnd - indexOfStart + 1).ToList();
             var slicedTime = Time.Skip(indexOfStart).Take(indexOfEnd - indexOfStart + 1).ToList();
             var startTime = slicedTime.ToList()[0];
-            var endTime = slicedTime.Take(indexOfEnd - indexOfStart + 1).ToList().Last();
 
             if (slicedInt != null && slicedInt.Count() > 0)
             {
-                var sliceMinInten = OriginalIntensity.Min();
-                var sliceMaxInten = OriginalIntensity.Max();
-                var traceMin = slicedInt.Min();
-                var traceMax = slicedInt.Max();
                 range.min = slicedInt.Min();
                 range.max = slicedInt.Max();
 

@@ -384,9 +384,9 @@ namespace Traces.MU {
             string preString;
             string preIonMZ;
             string proIonMZ;
-            string CE;
+            string polaritySign;
             string polarity;
-            double mzStep;
+            double productMz;
             Polarity p = Polarity.NotDefined;
             while (index < lines.Count) {
                 // read m/z\t284.3 > 125.2 (+)\r\n
@@ -421,9 +421,8 @@ namespace Traces.MU {
                     // All parts must have matched, otherwise the line is skipped.
                     if (text != string.Empty && preString != string.Empty && proIonMZ != string.Empty && intString != string.Empty) {
                         preIonMZ = preString;
-                        mzStep = double.Parse(proIonMZ, CultureInfo.InvariantCulture);
-                        CE = text.Substring(2, 1); // polarity covered in "()" string
-                        switch (CE) {
+                        polaritySign = text.Substring(2, 1); // polarity covered in "()" string
+                        switch (polaritySign) {
                             case "+":
                                 polarity = "P";
                                 break;
@@ -446,8 +445,8 @@ namespace Traces.MU {
                                 break;
                         }
                         double precursorMz = double.Parse(preIonMZ, CultureInfo.InvariantCulture);
-                        mzStep = double.Parse(proIonMZ, CultureInfo.InvariantCulture);
-                        return new Transition(precursorMz, mzStep, p);
+                        productMz = double.Parse(proIonMZ, CultureInfo.InvariantCulture);
+                        return new Transition(precursorMz, productMz, p);
                     }
                 }
             }

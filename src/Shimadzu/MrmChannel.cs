@@ -212,7 +212,7 @@ namespace Traces.Shimadzu
         { 
             get
             {
-                decimal result = decimal.Parse(this.Parameters["Start Time"]); ;
+                decimal result = decimal.Parse(this.Parameters["Start Time"]);
                 return result;
             }
             private set

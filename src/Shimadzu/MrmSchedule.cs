@@ -78,7 +78,6 @@ namespace Traces.Shimadzu
                 // are not written.
                 string[] headerItems = this.Events[0].Channels[0].Parameters.Keys.ToArray<string>();
                 string firstLine = String.Join("", headerItems.Select(item => item + "\t").ToArray<string>());
-                firstLine.LastIndexOf('\t');
                 // Drops the tab appended after the last name, e.g. "Name\tEvent\t" becomes
                 // "Name\tEvent".
                 firstLine = firstLine.Remove(firstLine.LastIndexOf('\t'));          // Remove the last tab
@@ -231,12 +230,11 @@ namespace Traces.Shimadzu
                     // parser accepts them.
                     if (this.CheckHeaderLine(firstline))
                     {
-                        string firstLine = firstline;
                         string remaining = await reader.ReadToEndAsync();
                         // ReadLine removed the first line break, so the line is rejoined with
                         // CRLF, the only separator LoadChannelsFromString splits on.
                         // Any error from the string parser means the file was not loaded properly.
-                        return LoadChannelsFromString(firstLine + "\r\n" + remaining).Length == 0;
+                        return LoadChannelsFromString(firstline + "\r\n" + remaining).Length == 0;
                     }
                     return false;
 

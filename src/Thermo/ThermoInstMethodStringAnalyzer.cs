@@ -40,7 +40,7 @@ namespace Traces.Thermo
 
                 if (line[0] == "Segment" && line[1].Last() == ':')
                 {
-                    var ok = int.TryParse(line[1].Replace(":", ""), out CurrentSegmentNumber);
+                    int.TryParse(line[1].Replace(":", ""), out CurrentSegmentNumber);
                     InSegment = true;
                     continue;
                 }
@@ -53,7 +53,7 @@ namespace Traces.Thermo
                     // type and skimmer offset for the event lines that follow.
                     if (line[0].Last() == ':')
                     {
-                        var ok = int.TryParse(line[0].Replace(":", ""), out CurrentScanEventsSectionNumber);
+                        int.TryParse(line[0].Replace(":", ""), out CurrentScanEventsSectionNumber);
                         // The skimmer offset is read from the token after "Offset". If "Offset" is
                         // missing, FindIndex returns -1, so the index becomes 0 and line[0] is
                         // parsed instead; that fails, and the offset goes back to -1 (unset).

@@ -163,9 +163,9 @@ namespace Traces.Thermo
                 // ranges[1] is read without a count check. A bound that fails to parse stays 0.
                 var ranges = range.Split('-');
                 decimal start = new decimal();
-                var ok = decimal.TryParse(ranges[0],out start);
+                decimal.TryParse(ranges[0],out start);
                 decimal end = new decimal();
-                var ok2 = decimal.TryParse(ranges[1],out end);
+                decimal.TryParse(ranges[1],out end);
 
                 SrmQ3s.Add(new MassRange(start,end));
             }

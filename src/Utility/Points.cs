@@ -327,7 +327,6 @@ namespace Traces.Utility
         {
             if (template == null || template.Count() == 0 || inputs == null || inputs.Count() == 0) return null;
             var similarities = new List<double>();
-            var max1 = template.Max();
             foreach (var item in inputs)
             {
                 if (item == null)
@@ -335,8 +334,6 @@ namespace Traces.Utility
                     similarities.Add(0);
                     continue;
                 }
-                
-                var max2 = item.DefaultIfEmpty().Max();
 
                 int length = item.Count() < template.Count() ? item.Count() : template.Count();
 

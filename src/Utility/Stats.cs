@@ -12,10 +12,8 @@ namespace Traces.Utility
         /// </summary>
         public static double Stdev(IEnumerable<double> values)
         {
-            var sl = values.ToList();
             // An empty sequence returns 0 instead of dividing by zero.
             if (values.Count() == 0) return 0;
-            var sum = values.Sum();
             var mean = values.Average();
             var sumOfSquares = values.Aggregate(0.0, (x, next) =>
             {
