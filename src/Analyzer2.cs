@@ -239,8 +239,7 @@ namespace Traces
 
         private void Target_IntegrationTimeWindow_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            string str = e.PropertyName;
-            switch (str)
+            switch (e.PropertyName)
             {
                 case "start":
                 case "end":

@@ -16,8 +16,7 @@ namespace Traces.Shimadzu
             get {
                 // Throws if "Event" is missing or not an integer. Channels from the factory always
                 // hold a number, with 0 as the default.
-                int val = int.Parse(this.Parameters["Event"]);
-                return val;
+                return int.Parse(this.Parameters["Event"]);
             } 
             set {
                 if (this.Parameters.ContainsKey("Event"))
@@ -117,8 +116,7 @@ namespace Traces.Shimadzu
             {
                 // Polarity is stored as its integer value in text, not its name. The setter below
                 // writes the same form.
-                int result = int.Parse(this.Parameters["Polarity"]);
-                return (Polarity) result;
+                return (Polarity)int.Parse(this.Parameters["Polarity"]);
             }
             private set
             {
@@ -140,8 +138,7 @@ namespace Traces.Shimadzu
             {
                 // decimal.Parse uses the current culture, so the number format in the file must
                 // match the machine's settings.
-                decimal result = decimal.Parse(this.Parameters["m/z(1)"]);
-                return result;
+                return decimal.Parse(this.Parameters["m/z(1)"]);
             }
             private set
             {
@@ -161,8 +158,7 @@ namespace Traces.Shimadzu
         {
             get
             {
-                decimal result = decimal.Parse(this.Parameters["m/z(2)"]);
-                return result;
+                return decimal.Parse(this.Parameters["m/z(2)"]);
             }
             private set
             {
@@ -212,8 +208,7 @@ namespace Traces.Shimadzu
         { 
             get
             {
-                decimal result = decimal.Parse(this.Parameters["Start Time"]);
-                return result;
+                return decimal.Parse(this.Parameters["Start Time"]);
             }
             private set
             {
@@ -234,8 +229,7 @@ namespace Traces.Shimadzu
         {
             get
             {
-                decimal result = decimal.Parse(this.Parameters["End Time"]);
-                return result;
+                return decimal.Parse(this.Parameters["End Time"]);
             }
             set
             {
@@ -257,8 +251,7 @@ namespace Traces.Shimadzu
         {
             get
             {
-                decimal result = decimal.Parse(this.Parameters["Target Pause Time"]);
-                return result;
+                return decimal.Parse(this.Parameters["Target Pause Time"]);
             }
             private set
             {
@@ -279,8 +272,7 @@ namespace Traces.Shimadzu
         {
             get
             {
-                decimal result = decimal.Parse(this.Parameters["Target Dwell Time"]);
-                return result;
+                return decimal.Parse(this.Parameters["Target Dwell Time"]);
             }
             private set
             {
@@ -300,8 +292,7 @@ namespace Traces.Shimadzu
         {
             get
             {
-                decimal result = decimal.Parse(this.Parameters["Ret. Time"]);
-                return result;
+                return decimal.Parse(this.Parameters["Ret. Time"]);
             }
             private set
             {
