@@ -948,7 +948,7 @@ namespace Traces
         {
             get
             {
-                Traces.Text.TsvBuilder header = new Traces.Text.TsvBuilder();
+                TsvBuilder table = new TsvBuilder();
                 Dictionary<string, string> dict = new Dictionary<string, string>();
                 dict.Add("IsDeisotoped", "IsDeisotoped");
                 dict.Add("SampleName", "SampleName");
@@ -976,7 +976,7 @@ namespace Traces
                 dict.Add("Chromatograms_TotalArea", "Chromatograms_TotalArea");
                 dict.Add("Chromatogram_MaxIntensity", "Chromatogram_MaxIntensity");
                 dict.Add("Variant", "Variant");
-                header.SetHeader(dict);
+                table.SetHeader(dict);
                 List<IDictionary<string, string>> list = new List<IDictionary<string, string>>();
                 var totalAreas = new Dictionary<DataFile, double>();
                 foreach (var df in this.DataFiles)
@@ -1052,8 +1052,8 @@ namespace Traces
                         }
                     }
                 }
-                header.SetData(list);
-                return header.ToString();
+                table.SetData(list);
+                return table.ToString();
             }
         }
 
@@ -1067,7 +1067,7 @@ namespace Traces
         {
             get
             {
-                Traces.Text.TsvBuilder header = new Traces.Text.TsvBuilder();
+                TsvBuilder table = new TsvBuilder();
                 Dictionary<string, string> dict = new Dictionary<string, string>();
                 dict.Add("IsDeisotoped", "IsDeisotoped");
                 dict.Add("SampleName", "SampleName");
@@ -1098,7 +1098,7 @@ namespace Traces
                 dict.Add("Chromatograms_TotalArea", "Chromatograms_TotalArea");
                 dict.Add("Chromatogram_MaxIntensity", "Chromatogram_MaxIntensity");
                 dict.Add("Variant", "Variant");
-                header.SetHeader(dict);
+                table.SetHeader(dict);
                 List<IDictionary<string, string>> list = new List<IDictionary<string, string>>();
                 var totalAreas = new Dictionary<DataFile, double>();
                 foreach (var df in this.DataFiles)
@@ -1213,8 +1213,8 @@ namespace Traces
                         }
                     }
                 }
-                header.SetData(list);
-                return header.ToString();
+                table.SetData(list);
+                return table.ToString();
             }
         }
 
@@ -1228,7 +1228,7 @@ namespace Traces
         /// </summary>
         public string ConfirmationMRMTransitions()
         {
-            Traces.Text.TsvBuilder header = new Traces.Text.TsvBuilder();
+            TsvBuilder table = new TsvBuilder();
             int eventNum = 0;
             int accModeNum = 0;
 
@@ -1246,7 +1246,7 @@ namespace Traces
             dict.Add("Type", "Type");
             dict.Add("Acquisition Mode", "Acquisition Mode");
             dict.Add("Event", "Event");
-            header.SetHeader(dict);
+            table.SetHeader(dict);
 
             List<IDictionary<string, string>> list = new List<IDictionary<string, string>>();
 
@@ -1409,8 +1409,8 @@ namespace Traces
             #endregion
 
 
-            header.SetData(list);
-            return header.ToString();
+            table.SetData(list);
+            return table.ToString();
         }
         /// <summary>
         /// A CE below 0 (no CE, -1) gives a Transition without CE, as the CE constructor would
@@ -1427,7 +1427,7 @@ namespace Traces
         /// </summary>
         public string ConfirmationMRMTransitionsOldVersion()
         {
-            Traces.Text.TsvBuilder header = new Traces.Text.TsvBuilder();
+            TsvBuilder table = new TsvBuilder();
 
             Dictionary<string, string> dict = new Dictionary<string, string>();
             dict.Add("Name", "Name");
@@ -1443,7 +1443,7 @@ namespace Traces
             dict.Add("Type", "Type");
             dict.Add("Acquisition Mode", "Acquisition Mode");
             dict.Add("Event", "Event");
-            header.SetHeader(dict);
+            table.SetHeader(dict);
 
             List<IDictionary<string, string>> list = new List<IDictionary<string, string>>();
 
@@ -1533,8 +1533,8 @@ namespace Traces
                 list.Add(row);
             }
 
-            header.SetData(list);
-            return header.ToString();
+            table.SetData(list);
+            return table.ToString();
         }
 
         /// <summary>
