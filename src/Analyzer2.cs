@@ -542,9 +542,9 @@ namespace Traces
                 this.AddChannelForTransition(tr.Transition);
                 return false;
             }).ToList();
-            foreach (var tget in Targets)
+            foreach (var target in Targets)
             {
-                tget.CalculateAreaForDataFile(datafile);
+                target.CalculateAreaForDataFile(datafile);
             }
 
             datafile.PropertyChanged += Datafile_PropertyChanged;
@@ -585,9 +585,9 @@ namespace Traces
         public void RemoveDataFile(DataFile datafile)
         {
             //ターゲットからそのデータフィルを破棄
-            foreach (var tget in Channels)
+            foreach (var channel in Channels)
             {
-                while (!tget.RemoveDataFile(datafile)) ;
+                while (!channel.RemoveDataFile(datafile)) ;
             }
 
             foreach (var target in Targets)
